@@ -96,7 +96,7 @@ namespace Caldaro.Core.Control
                         // and has no such limit.
                         readBudget.CancelAfter(frameTimeout);
                         request = Serialization.FromJsonBytes<ServiceControlRequest>(
-                            await ServiceControlFraming.ReadAsync(pipe, readBudget.Token, ServiceControlFraming.RequestLimit)
+                            await ServiceControlFraming.ReadAsync(pipe, readBudget.Token, ServiceControlFraming.MaximumMessageBytes)
                                 .ConfigureAwait(false));
                     }
                     response = await DispatchAdmittedAsync(request, cancellationToken).ConfigureAwait(false);

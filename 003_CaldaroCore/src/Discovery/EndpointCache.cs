@@ -145,3 +145,14 @@ namespace Caldaro.Core.Discovery
         }
     }
 }
+
+namespace Caldaro.Core.Discovery
+{
+    /// <summary>The on-disk copy of the accepted endpoint directory.</summary>
+    internal interface IEndpointCache
+    {
+        /// <summary>Null when no cache exists; an unusable cache throws EndpointDiscoveryException.</summary>
+        CachedEndpointDirectory Read();
+        void Write(CachedEndpointDirectory value);
+    }
+}

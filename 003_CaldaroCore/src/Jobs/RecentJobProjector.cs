@@ -202,7 +202,7 @@ namespace Caldaro.Core.Jobs
             {
                 return "Retrying";
             }
-            return job.State == JobState.Queued ?
+            return job.State == JobState.Pending ?
                 (record.ServerAcceptedAtUtc.HasValue ? "Calculating" : "Queued") :
                 "Publishing";
         }

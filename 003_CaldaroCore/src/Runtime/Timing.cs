@@ -7,6 +7,17 @@ namespace Caldaro.Core.Runtime
     /// <summary>
     /// Real clock and delay, kept behind interfaces so that time can be replaced in tests.
     /// </summary>
+    public interface IClock
+    {
+        /// <summary>The current time, always of kind Utc.</summary>
+        DateTime UtcNow { get; }
+    }
+
+    public interface IDelay
+    {
+        Task DelayAsync(TimeSpan duration, CancellationToken cancellationToken);
+    }
+
     public sealed class SystemClock : IClock
     {
         public DateTime UtcNow { get { return DateTime.UtcNow; } }
