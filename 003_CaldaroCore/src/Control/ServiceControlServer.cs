@@ -73,7 +73,7 @@ namespace Caldaro.Core.Control
             while (!cancellationToken.IsCancellationRequested)
             {
                 using var pipe = createPipe();
-                await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
+                await WaitForConnectionAsync(pipe, cancellationToken).ConfigureAwait(false);
                 // WaitForConnectionAsync can complete as a connection arrives while shutdown is
                 // under way. Serving that caller would be work done after cancellation was
                 // requested.
@@ -260,9 +260,30 @@ namespace Caldaro.Core.Control
                 .ConfigureAwait(false);
         }
 
+        /// <summary>
+        /// Mono does not end a pending wait when its token is cancelled, so the pipe is disposed on
+        /// cancellation and the resulting failure is reported as the cancellation it is.
+        /// </summary>
+        internal static async Task WaitForConnectionAsync(NamedPipeServerStream pipe, CancellationToken cancellationToken)
+        {
+            using (cancellationToken.Register(pipe.Dispose))
+            {
+                try { await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false); }
+                catch (Exception exception) when (cancellationToken.IsCancellationRequested && (exception is ObjectDisposedException || exception is IOException))
+                {
+                    throw new OperationCanceledException(cancellationToken);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Off Windows there is no service account to name and Mono refuses pipe security; there
+        /// the pipe is a Unix socket in the temp folder that only its owner and root can open.
+        /// </summary>
         private static NamedPipeServerStream CreatePipe()
         {
-            PipeSecurity security = CreatePipeSecurity(MachineDataSecurity.GetServiceSecurityIdentifier());
+            PipeSecurity security = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? CreatePipeSecurity(MachineDataSecurity.GetServiceSecurityIdentifier()) : null;
             return new NamedPipeServerStream(
                 PipeName,
                 PipeDirection.InOut,

@@ -49,10 +49,14 @@ namespace Caldaro.Core.Discovery
             }
         }
 
-        /// <summary>The endpoint this build talks to before any signed directory exists.</summary>
+        /// <summary>
+        /// The endpoint this build talks to before any signed directory exists. A Debug build takes
+        /// its origin from the CALDARO_DEBUG_ORIGIN environment variable when that is set, so a
+        /// local test can point it at this machine.
+        /// </summary>
         public static string InitialOrigin
         {
-            get { return IsStaging ? StagingOrigin : (IsDebug ? DebugOrigin : ProductionOrigin); }
+            get { return IsStaging ? StagingOrigin : (IsDebug ? Environment.GetEnvironmentVariable("CALDARO_DEBUG_ORIGIN") ?? DebugOrigin : ProductionOrigin); }
         }
 
         /// <summary>

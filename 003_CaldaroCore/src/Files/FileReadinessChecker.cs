@@ -105,7 +105,7 @@ namespace Caldaro.Core.Files
             }
             catch (Exception exception) when (exception is IOException
                 || exception is UnauthorizedAccessException || exception is ArgumentException
-                || exception is NotSupportedException)
+                || exception is NotSupportedException || exception is InvalidDataException)
             {
                 observations.Remove(path);
                 // InvalidDataException derives from SystemException rather than IOException or
