@@ -198,10 +198,10 @@ namespace Caldaro.Core.Runtime
         {
             string name = Path.GetFileName(path);
             DateTime parsed;
-            // The name is exactly "caldaro-" plus eight digits plus ".log", which is 21
-            // characters.
-            if (name.Length != 21 || !name.StartsWith("caldaro-", StringComparison.Ordinal) || !name.EndsWith(".log", StringComparison.Ordinal) ||
-                !DateTime.TryParseExact(name.Substring(9, 8), "yyyyMMdd", CultureInfo.InvariantCulture,
+            // The name is exactly "caldaro-" plus eight digits plus ".log", which is 20
+            // characters, with the date at index 8.
+            if (name.Length != 20 || !name.StartsWith("caldaro-", StringComparison.Ordinal) || !name.EndsWith(".log", StringComparison.Ordinal) ||
+                !DateTime.TryParseExact(name.Substring(8, 8), "yyyyMMdd", CultureInfo.InvariantCulture,
                     DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out parsed)) return null;
             return parsed;
         }
