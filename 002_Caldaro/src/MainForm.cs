@@ -1504,10 +1504,15 @@ namespace Caldaro
                     FillWeight = header == "Warnings / messages" ? 175 : header.Contains("Rx") ? 155 : 100,
                     SortMode = DataGridViewColumnSortMode.NotSortable });
             }
-            jobsGrid.Columns.Add(new DataGridViewLinkColumn { HeaderText = string.Empty, Name = "Details", Text = "Details",
-                UseColumnTextForLinkValue = true, MinimumWidth = 72, FillWeight = 48,
-                TrackVisitedState = false, LinkColor = BrandTheme.Attention, ActiveLinkColor = BrandTheme.Attention,
-                LinkBehavior = LinkBehavior.HoverUnderline });
+            // The link settings are made once the column belongs to the grid: Mono's link setters
+            // need the grid.
+            DataGridViewLinkColumn detailsColumn = new DataGridViewLinkColumn { HeaderText = string.Empty, Name = "Details",
+                MinimumWidth = 72, FillWeight = 48 };
+            jobsGrid.Columns.Add(detailsColumn);
+            detailsColumn.Text = "Details";
+            detailsColumn.UseColumnTextForLinkValue = true;
+            detailsColumn.TrackVisitedState = false; detailsColumn.LinkColor = detailsColumn.ActiveLinkColor = BrandTheme.Attention;
+            detailsColumn.LinkBehavior = LinkBehavior.HoverUnderline;
             jobsGrid.Columns.Add(new DataGridViewButtonColumn { HeaderText = string.Empty, Name = "Retry",
                 MinimumWidth = 62, FillWeight = 48, FlatStyle = FlatStyle.Flat });
             foreach (DataGridViewColumn column in jobsGrid.Columns)
@@ -1762,7 +1767,8 @@ namespace Caldaro
             // before the rows are rebuilt. The rebuilt page may have jobs at other indexes.
             Guid? selected = jobsGrid.CurrentRow?.Tag as Guid?;
             int firstDisplayed = jobsGrid.FirstDisplayedScrollingRowIndex;
-            Guid? topId = firstDisplayed < 0 ? null : jobsGrid.Rows[firstDisplayed].Tag as Guid?;
+            // Mono reports row 0 as displayed even in an empty grid, so the index is checked too.
+            Guid? topId = firstDisplayed < 0 || firstDisplayed >= jobsGrid.Rows.Count ? null : jobsGrid.Rows[firstDisplayed].Tag as Guid?;
             int horizontalOffset = jobsGrid.HorizontalScrollingOffset;
             jobsGrid.SuspendLayout();
             try

@@ -475,4 +475,12 @@ namespace Caldaro
             return (sessions ?? new NetworkSessionProjection[0]).Where(session => session.UserSid == sid).OrderByDescending(session => session.SessionId == desktopSessionId).ThenBy(session => session.SessionId).FirstOrDefault();
         }
     }
+
+    /// <summary>How far the window's Windows sign-in link to the service has come.</summary>
+    enum WindowsSessionConnectionState
+    {
+        Connecting,
+        Ready,
+        Unavailable
+    }
 }
