@@ -89,7 +89,7 @@ public sealed class CaldaroWindowsService : ServiceBase
         }
     }
 
-    private static async Task RunHostAsync(
+    internal static async Task RunHostAsync(
         CaldaroServiceRuntime serviceRuntime, CancellationToken cancellationToken)
     {
         var controlTask = new ServiceControlServer(
