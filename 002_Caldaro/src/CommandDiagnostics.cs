@@ -41,7 +41,8 @@ namespace Caldaro
             if (diagnostic == null) return "The service did not confirm the command. Refresh status before trying again.";
             var text = new StringBuilder();
             if (diagnostic.Outcome == "uncertain") text.Append("The service may have applied this change, but it was not confirmed. ");
-            text.Append(CodeExplanation(diagnostic.ErrorCode));
+            text.Append(diagnostic.ErrorCode == "command_failed" && diagnostic.Stage == "validation"
+                ? "The service refused these settings as invalid." : CodeExplanation(diagnostic.ErrorCode));
             switch (diagnostic.SettingsState)
             {
                 case "saved": text.Append(" The settings were saved."); break;

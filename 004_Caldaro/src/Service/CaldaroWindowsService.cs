@@ -61,9 +61,10 @@ public sealed class CaldaroWindowsService : ServiceBase
     }
     /// <summary>
     /// Asks the service control manager for 25 s, which covers the 20 s GracePeriod with 5 s to
-    /// spare.
+    /// spare. Off Windows (mono-service) there is no service control manager to ask, and Mono does
+    /// not implement the request, so the stop drains without it.
     /// </summary>
-    protected override void OnStop() { RequestAdditionalTime(25000); StopHost(); }
+    protected override void OnStop() { if (Environment.OSVersion.Platform == PlatformID.Win32NT) RequestAdditionalTime(25000); StopHost(); }
     protected override void OnShutdown() { StopHost(); base.OnShutdown(); }
 
     public async Task RunConsoleAsync(CancellationToken cancellationToken)
