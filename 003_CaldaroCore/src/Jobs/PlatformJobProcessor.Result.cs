@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Caldaro.Core.Files;
-using Caldaro.Core.Security;
 
 namespace Caldaro.Core.Jobs
 {
@@ -30,14 +29,7 @@ namespace Caldaro.Core.Jobs
                  || exception is UnauthorizedAccessException
                  || exception is System.ComponentModel.Win32Exception)
             {
-                return await SchedulePlatformRetryAsync(job,
-                    (exception as NetworkAccessException)?.Code
-                        ?? (exception as WorkFolderAccessException)?.Code
-                        ?? "output_unavailable",
-                    (exception as NetworkAccessException)?.Message
-                        ?? (exception as WorkFolderAccessException)?.Message
-                        ?? "The frozen output destination is unavailable; this job remains queued.",
-                    null, null, cancellationToken).ConfigureAwait(false);
+                return await ScheduleOutputRetryAsync(job, exception, cancellationToken).ConfigureAwait(false);
             }
             if (outcome.Outcome == OutputPreparationOutcome.NeedsReview)
             {

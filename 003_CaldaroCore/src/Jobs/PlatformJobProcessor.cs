@@ -336,16 +336,7 @@ namespace Caldaro.Core.Jobs
                  || exception is UnauthorizedAccessException
                  || exception is System.ComponentModel.Win32Exception)
             {
-                // Output folder errors are retried, not reviewed. The code and message fall back
-                // to the generic output_unavailable values.
-                return await SchedulePlatformRetryAsync(job,
-                    (exception as NetworkAccessException)?.Code
-                        ?? (exception as WorkFolderAccessException)?.Code
-                        ?? "output_unavailable",
-                    (exception as NetworkAccessException)?.Message
-                        ?? (exception as WorkFolderAccessException)?.Message
-                        ?? "The frozen output destination is unavailable; this job remains queued.",
-                    null, null, cancellationToken).ConfigureAwait(false);
+                return await ScheduleOutputRetryAsync(job, exception, cancellationToken).ConfigureAwait(false);
             }
             if (outcome.Outcome == OutputPreparationOutcome.NeedsReview)
             {
@@ -392,14 +383,7 @@ namespace Caldaro.Core.Jobs
                      || exception is UnauthorizedAccessException
                      || exception is System.ComponentModel.Win32Exception)
                 {
-                    return await SchedulePlatformRetryAsync(current,
-                        (exception as NetworkAccessException)?.Code
-                            ?? (exception as WorkFolderAccessException)?.Code
-                            ?? "output_unavailable",
-                        (exception as NetworkAccessException)?.Message
-                            ?? (exception as WorkFolderAccessException)?.Message
-                            ?? "The frozen output destination is unavailable; this job remains queued.",
-                        null, null, cancellationToken).ConfigureAwait(false);
+                    return await ScheduleOutputRetryAsync(current, exception, cancellationToken).ConfigureAwait(false);
                 }
                 if (publication.Outcome == PublicationOutcome.NeedsReview)
                 {
@@ -525,6 +509,22 @@ namespace Caldaro.Core.Jobs
                 "The durable job will retry automatically. Code: " + SafeActivityCode(errorCode),
                 ActivitySeverity.Warning);
             return true;
+        }
+
+        /// <summary>
+        /// Output folder errors are retried, not reviewed. The code and message fall back to the
+        /// generic output_unavailable values.
+        /// </summary>
+        private Task<bool> ScheduleOutputRetryAsync(JobSnapshot job, Exception exception, CancellationToken cancellationToken)
+        {
+            return SchedulePlatformRetryAsync(job,
+                (exception as NetworkAccessException)?.Code
+                    ?? (exception as WorkFolderAccessException)?.Code
+                    ?? "output_unavailable",
+                (exception as NetworkAccessException)?.Message
+                    ?? (exception as WorkFolderAccessException)?.Message
+                    ?? "The frozen output destination is unavailable; this job remains queued.",
+                null, null, cancellationToken);
         }
 
         private async Task<bool> MovePlatformToReviewAsync(JobSnapshot job,
