@@ -54,6 +54,8 @@ namespace Caldaro.Tests
                 File.WriteAllText(Path.Combine(input, "a.LDS"), "JOB=A1\r\nSPH=-1.00;-1.25\r\n");
                 File.WriteAllText(Path.Combine(input, "b.lds"), "SPH=-1.00;-1.25\r\n");
                 File.WriteAllText(Path.Combine(input, "notes.txt"), "JOB=IGNORED\r\n");
+                // Sorted after the two taken files, so a later pass reaches them after this failure.
+                File.WriteAllText(Path.Combine(input, "bad\u0001name.lds"), "JOB=B1\r\n");
                 var store = await StoreAsync(folder);
                 var scanner = new InputScanner(input, new FileReadinessChecker(FastPolicy), new InputParser(), store, new SystemClock(), Guid.NewGuid(), output);
 
@@ -67,7 +69,7 @@ namespace Caldaro.Tests
                 Assert.Equal(Path.Combine(output, "A1"), LdsOutputBundle.ReadInput(pending.Record).OutputStem);
                 var failed = jobs.Single(job => job.State == JobState.Failed);
                 Assert.Equal("missing_job_name", failed.Record.ErrorCode);
-                Assert.Equal(0, scanner.BlockedInputCount);
+                Assert.Equal(1, scanner.BlockedInputCount);
             }
         }
 

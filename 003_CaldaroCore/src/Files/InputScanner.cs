@@ -62,13 +62,14 @@ namespace Caldaro.Core.Files
             foreach (string path in paths)
             {
                 cancellationToken.ThrowIfCancellationRequested();
+                bool unchanged = false;
                 CapturedInput captured = NetworkWorkAccess.Run(path, () =>
                 {
                     KeyValuePair<long, DateTime> known;
                     if (handedOver.TryGetValue(path, out known))
                     {
                         var info = new FileInfo(path);
-                        if (info.Exists && info.Length == known.Key && info.LastWriteTimeUtc == known.Value) return null;
+                        if (info.Exists && info.Length == known.Key && info.LastWriteTimeUtc == known.Value) { unchanged = true; return null; }
                         handedOver.Remove(path);
                     }
                     CapturedInput result;
@@ -76,7 +77,7 @@ namespace Caldaro.Core.Files
                 }, cancellationToken);
                 if (captured == null)
                 {
-                    if (readinessChecker.LastFailureCode != null) blocked++;
+                    if (!unchanged && readinessChecker.LastFailureCode != null) blocked++;
                     continue;
                 }
                 await SubmitAsync(captured, cancellationToken).ConfigureAwait(false);
