@@ -143,6 +143,7 @@ namespace Caldaro.Tests
             {
                 await host.ReadyAsync();
                 File.WriteAllText(Path.Combine(host.Input, "order.lds"), "JOB=A1001\r\nLNAM=Progressive Comfort\r\nSPH=-2.00;-1.75\r\nCYL=-0.50;-0.25\r\nAX=90;85\r\nADD=2.00;2.00\r\n");
+                File.WriteAllText(Path.Combine(host.Input, "unusable.lds"), "JOB=C3003\r\nLNAM=Progressive Comfort\r\nSPH=-2.00;abc\r\n");
 
                 var job = await host.JobWhenAsync("A1001", item => item.Successful && item.ArchiveState == "archived");
                 Assert.Contains("JOB=A1001", File.ReadAllText(Path.Combine(host.Output, "A1001.lds")));
@@ -150,6 +151,15 @@ namespace Caldaro.Tests
                 var details = (await host.SendAsync(new ServiceControlRequest { Command = "job_details", JobId = job.JobId })).JobDetails;
                 Assert.Equal("Progressive Comfort", details.DesignName);
                 Assert.Equal(new[] { "R", "L" }, job.Rx.Select(eye => eye.Eye));
+                var listed = (await host.SendAsync(new ServiceControlRequest { Command = "history", HistoryQuery = new ServiceHistoryQuery { Search = "A1001" } })).History.Jobs.Single();
+                Assert.Equal(2, listed.MessageCount);
+                Assert.False(listed.HasWarnings);
+
+                // The platform ends the unusable one as terminal_failed: published as JOB.err and acknowledged, it completes and is archived as failed.
+                var failed = await host.JobWhenAsync("C3003", item => item.Status == "Failed" && item.ArchiveState == "archived");
+                Assert.Contains("ERROR=invalid_prescription", File.ReadAllText(Path.Combine(host.Output, "C3003.err")));
+                Assert.True(File.Exists(Path.Combine(host.Input, "archive", "failed", "unusable.lds")));
+                Assert.True(failed.HasWarnings);
             }
         }
 

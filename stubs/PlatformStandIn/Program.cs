@@ -217,6 +217,7 @@ namespace PlatformStandIn
                 { "design", design["name"] }, { "algorithm_version", design["algorithm_version"] }, { "original_rx", rx }, { "problem", problem },
                 { "status", "accepted" }, { "accepted_at", Timestamp(DateTime.UtcNow) }
             };
+            UpdateFeedback(job);
             jobs[jobId] = job;
             Save(state);
             return Ok(202, Projection(job));
@@ -244,6 +245,47 @@ namespace PlatformStandIn
                     { "calculation_version", job["algorithm_version"] }, { "created_at", Timestamp(DateTime.UtcNow) }
                 };
             }
+            UpdateFeedback(job);
+        }
+
+        /// <summary>
+        /// The feedback that status replies carry, worked out from the job: each eye's spherical
+        /// equivalent, a warning for an eye with an addition on a design that is not progressive, and
+        /// the failure once the job has failed. The revision goes up only when the items change.
+        /// </summary>
+        private void UpdateFeedback(Dictionary<string, object> job)
+        {
+            var design = catalogue.Select(Map).FirstOrDefault(item => (string)item["name"] == (string)job["design"]);
+            bool progressive = design != null && ((object[])design["capabilities"]).Contains("progressive");
+            var items = new List<object>();
+            foreach (var eye in ((object[])job["original_rx"]).Select(Map))
+            {
+                string side = (string)eye["eye"], name = side == "R" ? "right" : "left";
+                items.Add(Item("information", "spherical_equivalent", "SPHEQ", side, "The spherical equivalent for the " + name + " eye is "
+                    + SphericalEquivalent(eye).ToString("0.00", CultureInfo.InvariantCulture) + " D."));
+                double addition = Convert.ToDouble(eye["addition_d"], CultureInfo.InvariantCulture);
+                if (addition != 0 && !progressive)
+                    items.Add(Item("warning", "addition_not_supported", "ADD", side, "An addition of " + addition.ToString("0.00", CultureInfo.InvariantCulture)
+                        + " D is given for the " + name + " eye, but " + job["design"] + " is not a progressive design."));
+            }
+            if (job.ContainsKey("failure")) items.Add(Item("error", (string)Map(job["failure"])["code"], null, null, (string)Map(job["failure"])["message"]));
+            var previous = job.ContainsKey("feedback") ? Map(job["feedback"]) : null;
+            if (previous != null && Json.Serialize(previous["items"]) == Json.Serialize(items)) return;
+            long revision = previous == null ? 1 : Convert.ToInt64(previous["revision"], CultureInfo.InvariantCulture) + 1;
+            job["feedback"] = new Dictionary<string, object> { { "revision", revision }, { "items", items }, { "truncated", false } };
+        }
+
+        private static Dictionary<string, object> Item(string severity, string code, string tag, string eye, string message)
+        {
+            var item = new Dictionary<string, object> { { "severity", severity }, { "code", code }, { "message", message } };
+            if (tag != null) item["tag"] = tag;
+            if (eye != null) item["eye"] = eye;
+            return item;
+        }
+
+        private static double SphericalEquivalent(Dictionary<string, object> eye)
+        {
+            return Convert.ToDouble(eye["sphere_d"], CultureInfo.InvariantCulture) + Convert.ToDouble(eye["cylinder_d"], CultureInfo.InvariantCulture) / 2;
         }
 
         private Dictionary<string, object> Projection(Dictionary<string, object> job)
@@ -255,6 +297,7 @@ namespace PlatformStandIn
                 { "original_rx", job["original_rx"] }
             };
             if (job.ContainsKey("result")) projection["result"] = job["result"];
+            if (job.ContainsKey("feedback")) projection["feedback"] = job["feedback"];
             if (job.ContainsKey("failure"))
             {
                 var failure = new Dictionary<string, object>(Map(job["failure"]));
@@ -301,7 +344,7 @@ namespace PlatformStandIn
             var records = Records((string)job["lds"]);
             var text = new StringBuilder("JOB=" + job["job_name"] + "\r\n");
             foreach (var record in records.Where(record => record.Key != "JOB")) text.Append(record.Key).Append('=').Append(record.Value).Append("\r\n");
-            var eyes = ((object[])job["original_rx"]).Select(Map).ToDictionary(eye => (string)eye["eye"], eye => Convert.ToDouble(eye["sphere_d"], CultureInfo.InvariantCulture) + Convert.ToDouble(eye["cylinder_d"], CultureInfo.InvariantCulture) / 2);
+            var eyes = ((object[])job["original_rx"]).Select(Map).ToDictionary(eye => (string)eye["eye"], SphericalEquivalent);
             text.Append("DESIGN=").Append(job["design"]).Append("\r\n");
             text.Append("SPHEQ=").Append(string.Join(";", new[] { "R", "L" }.Select(eye => eyes.ContainsKey(eye) ? eyes[eye].ToString("0.00", CultureInfo.InvariantCulture) : "?"))).Append("\r\n");
             using (var buffer = new MemoryStream())

@@ -67,7 +67,7 @@ namespace Caldaro.Core.Configuration
         internal void Verify(SetupAttempt attempt)
         {
             if (attempt == null) throw RepairRequired();
-            if (serviceExecutableVersion != null && attempt.Version != serviceExecutableVersion)
+            if (attempt.Version != serviceExecutableVersion)
                 throw new InstallationGateException("setup_package_mismatch", "The installed Caldaro service does not match the Setup package. Run the intended Setup again; saved work is retained.");
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {

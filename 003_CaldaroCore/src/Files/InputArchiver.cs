@@ -56,7 +56,9 @@ namespace Caldaro.Core.Files
                     + (record.ArchiveAttemptCount + 1).ToString(CultureInfo.InvariantCulture) + Path.GetExtension(name);
             }
             string folder = Path.Combine(Path.GetDirectoryName(record.SourcePath), FolderName);
-            return Path.Combine(state == JobState.Failed ? Path.Combine(folder, "failed") : folder, name);
+            // A job the platform ended as terminal_failed completes locally, yet it failed.
+            bool failed = state == JobState.Failed || record.ServerStatus == "terminal_failed";
+            return Path.Combine(failed ? Path.Combine(folder, "failed") : folder, name);
         }
 
         /// <summary>

@@ -4,9 +4,6 @@ using System.Threading.Tasks;
 
 namespace Caldaro.Core.Runtime
 {
-    /// <summary>
-    /// Real clock and delay, kept behind interfaces so that time can be replaced in tests.
-    /// </summary>
     public interface IClock
     {
         /// <summary>The current time, always of kind Utc.</summary>
@@ -18,6 +15,9 @@ namespace Caldaro.Core.Runtime
         Task DelayAsync(TimeSpan duration, CancellationToken cancellationToken);
     }
 
+    /// <summary>
+    /// Real clock and delay, kept behind interfaces so that time can be replaced in tests.
+    /// </summary>
     public sealed class SystemClock : IClock
     {
         public DateTime UtcNow { get { return DateTime.UtcNow; } }
