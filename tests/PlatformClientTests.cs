@@ -181,6 +181,10 @@ namespace Caldaro.Tests
 
                 Assert.Equal(new[] { "GET /api/v1/installation credential", "POST /api/v1/activations key" }, calls);
                 Assert.Equal("activated", (await runtime.GetStatusAsync(CancellationToken.None)).ActivationState);
+
+                // An emptied activation file is reported as unreadable activation state.
+                File.WriteAllBytes(Path.Combine(folder.Path, ActivationStore.FileName), new byte[0]);
+                Assert.Throws<InvalidOperationException>(() => new ActivationStore(folder.Path, new UserSecretProtector()).Read());
             }
         }
 

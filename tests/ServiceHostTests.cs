@@ -160,6 +160,13 @@ namespace Caldaro.Tests
                 Assert.Contains("ERROR=invalid_prescription", File.ReadAllText(Path.Combine(host.Output, "C3003.err")));
                 Assert.True(File.Exists(Path.Combine(host.Input, "archive", "failed", "unusable.lds")));
                 Assert.True(failed.HasWarnings);
+
+                // A folder change whose settings cannot be saved leaves processing running on the saved folders.
+                string config = Path.Combine(host.Folder.Path, "data", "config.json");
+                File.Delete(config);
+                Directory.CreateDirectory(config);
+                Assert.False((await host.SendAsync(new ServiceControlRequest { Command = "configure", Configuration = new AppConfiguration { InputFolder = host.Input, OutputFolder = host.Output } })).Success);
+                Assert.Equal("Watching", (await host.SendAsync("status")).Status.ServiceState);
             }
         }
 

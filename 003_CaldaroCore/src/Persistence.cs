@@ -427,7 +427,7 @@ namespace Caldaro.Core.Security
                     Validate(value);
                     return value;
                 }
-                catch (Exception caught) when (caught is IOException || caught is CryptographicException || caught is SerializationException || caught is ArgumentException || caught is System.Xml.XmlException)
+                catch (Exception caught) when (caught is IOException || caught is UnauthorizedAccessException || caught is InvalidDataException || caught is CryptographicException || caught is SerializationException || caught is ArgumentException || caught is System.Xml.XmlException)
                 {
                     throw new InvalidOperationException("Protected activation state is unreadable or invalid. Preserve local data and contact the owner.");
                 }

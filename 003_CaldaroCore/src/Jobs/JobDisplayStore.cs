@@ -143,15 +143,13 @@ namespace Caldaro.Core.Jobs
             JobDisplayRecord next = null;
             try
             {
-                // The file is read first so that a corrupt file throws before any unsaved copy is
-                // considered. In that case next stays null and the failure is reported as
-                // "invalid".
-                next = ReadFile(job.JobId, job.InstallationId);
                 JobDisplayView memory;
                 // An unsaved record replaces the file contents as the base for the merge, because
-                // it holds the latest values.
+                // it holds the latest values. Only without one is the file read; a corrupt file
+                // then throws, next stays null and the failure is reported as "invalid".
                 if (unsaved.TryGetValue(job.JobId, out memory) && memory.Record != null)
                     next = Clone(memory).Record;
+                else next = ReadFile(job.JobId, job.InstallationId);
                 next = next ?? new JobDisplayRecord { JobId = job.JobId, InstallationId = job.InstallationId };
                 // Normalised to UTC because IsValid rejects any other Kind.
                 next.ObservedAtUtc = observedAtUtc.ToUniversalTime();

@@ -66,9 +66,10 @@ namespace Caldaro.Core.Jobs
         }
 
         /// <summary>
-        /// Active jobs, and finished jobs that are neither archived nor superseded by a retry, stay
-        /// visible however old they are. Other finished jobs drop out 24 hours after
-        /// acknowledgement, or failing that after archiving, or failing that after acceptance.
+        /// Active jobs, and finished jobs that are neither archived nor a retry (whose input stays
+        /// with its original attempt), stay visible however old they are. Other finished jobs drop
+        /// out 24 hours after acknowledgement, or failing that after archiving, or failing that
+        /// after acceptance.
         /// </summary>
         internal static Boolean InHistory(JobSnapshot job, DateTime now)
         {
@@ -122,8 +123,8 @@ namespace Caldaro.Core.Jobs
         }
 
         /// <summary>
-        /// The checks run in priority order: a job superseded by a retry reports "original_attempt"
-        /// even if it was archived or its archiving failed.
+        /// The checks run in priority order: a retry reports "original_attempt", because only an
+        /// original attempt archives the input they share.
         /// </summary>
         private static String ArchiveStateFor(JobSnapshot job)
         {

@@ -115,6 +115,8 @@ namespace Caldaro.Core.Runtime
                     // The queue is loaded before the loops start, so the processor never begins
                     // against an uninitialized store.
                     await Task.Run(() => jobStore.InitializeAsync(cancellationToken), cancellationToken).ConfigureAwait(false);
+                    // A run that ended by itself leaves its source behind; it is disposed here.
+                    runCancellation?.Dispose();
                     runCancellation = new CancellationTokenSource();
                     CancellationToken token = runCancellation.Token;
                     SetStatus(CoordinatorState.Watching, "Watching for .LDS input files.");
@@ -152,7 +154,8 @@ namespace Caldaro.Core.Runtime
         public void RequestStop()
         {
             CancellationTokenSource source = runCancellation;
-            if (source != null) source.Cancel();
+            // StopAsync may dispose the source after it was read here; that run has already ended.
+            if (source != null) try { source.Cancel(); } catch (ObjectDisposedException) { }
             SetStatus(CoordinatorState.Stopping, "Cancelling active work; waiting for filesystem operations to finish.");
         }
 

@@ -370,15 +370,16 @@ private async Task ApplyTransitionAsync(AppConfiguration requested, long generat
                     catch (Exception exception) { throw new ServiceSettingsWriteException(exception, saved); }
                 } finally { gate.Release(); }
             } finally {
-                // Runs even after cancellation, so it waits on the gate without a token. If a
-                // newer generation superseded this one after the coordinator was stopped,
-                // processing is restarted from the current settings so it is not left stopped.
+                // Runs even after cancellation, so it waits on the gate without a token. If the
+                // coordinator was stopped and this transition was superseded, cancelled or failed
+                // to save, processing is restarted from the current settings so it is not left
+                // stopped.
                 await gate.WaitAsync().ConfigureAwait(false);
                 try {
                     transitionCancellation?.Dispose();
                     transitionCancellation = null;
                     draining = false;
-                    if (coordinatorDrained && generation != configurationGeneration) await ReconcileCoordinatorWithinGateAsync(CancellationToken.None).ConfigureAwait(false);
+                    if (coordinatorDrained) await ReconcileCoordinatorWithinGateAsync(CancellationToken.None).ConfigureAwait(false);
                 } finally { gate.Release(); transitions.Release(); }
             }
         }

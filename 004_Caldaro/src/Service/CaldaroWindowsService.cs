@@ -83,8 +83,10 @@ public sealed class CaldaroWindowsService : ServiceBase
         }
         finally
         {
+            // A host that faulted on its own has nothing left to wait for; its fault is already
+            // on its way to the caller, so the drain must not fail on it again.
             if (!ServiceShutdown.TryDrain(
-                () => Drain(consoleRuntime, consoleCancellation, running),
+                () => Drain(consoleRuntime, consoleCancellation, running.IsFaulted ? null : running),
                 ServiceShutdown.GracePeriod))
                 ServiceShutdown.StopProcess(IntPtr.Zero);
         }
