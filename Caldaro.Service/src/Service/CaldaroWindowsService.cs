@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Threading;
@@ -9,6 +11,7 @@ using Caldaro.Core.Configuration;
 using Caldaro.Core.Control;
 using Caldaro.Core.Runtime;
 using Caldaro.Core.Security;
+using Caldaro.Setup;
 
 namespace Caldaro.Service;
 
@@ -48,7 +51,6 @@ public sealed class CaldaroWindowsService : ServiceBase
                 // own ends the process at once.
                 if (Volatile.Read(ref stopping) == 0)
                     Environment.FailFast(ServiceFailureDiagnostics.CreateMessage(task.Exception!));
-                return;
             }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
         }
     }
@@ -224,7 +226,7 @@ internal static class Program
 {
     private static void Main(string[] args)
     {
-        System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         if (args.Length == 2 && Version.TryParse(args[1], out var expected) &&
             (args[0] == "--prepare-installation" || args[0] == "--verify-installation"))
         {
@@ -242,14 +244,14 @@ internal static class Program
         }
         // Catches a bad argument count, an unparsable version or a prefixed verb, so an installer
         // typo is never treated as a service start.
-        if (System.Linq.Enumerable.Any(args, value =>
+        if (args.Any(value =>
             value.StartsWith("--prepare-installation", StringComparison.Ordinal) ||
             value.StartsWith("--verify-installation", StringComparison.Ordinal)))
         {
-            ReportInstallationResult(Caldaro.Setup.SetupResult.ControlInvalid);
+            ReportInstallationResult(SetupResult.ControlInvalid);
             return;
         }
-        if (System.Linq.Enumerable.Any(args, value => string.Equals(value, "--console", StringComparison.Ordinal)))
+        if (args.Any(value => string.Equals(value, "--console", StringComparison.Ordinal)))
         {
             RunConsoleAsync().GetAwaiter().GetResult();
             return;
@@ -268,10 +270,10 @@ internal static class Program
             Task.Delay, cancellation.Token).ConfigureAwait(false);
     }
 
-    private static void ReportInstallationResult(Caldaro.Setup.SetupResult result)
+    private static void ReportInstallationResult(SetupResult result)
     {
         Environment.ExitCode = (int)result;
-        if (result != Caldaro.Setup.SetupResult.Success)
+        if (result != SetupResult.Success)
             Console.Error.WriteLine(InstallationCommand.FailureMessage(result));
     }
 
@@ -290,34 +292,32 @@ internal static class InstallationCommand
 {
     internal static readonly TimeSpan HelperDeadline = TimeSpan.FromSeconds(30);
     internal static readonly TimeSpan ControlDeadline = TimeSpan.FromSeconds(25);
-    internal const Caldaro.Setup.SetupResult ServiceControlUnavailable =
-        Caldaro.Setup.SetupResult.ServiceControlUnavailable;
 
     /// <summary>
     /// Returns ServiceControlUnavailable when the command misses the deadline. The abandoned
     /// background thread does not block process exit.
     /// </summary>
-    internal static Caldaro.Setup.SetupResult RunBounded(Action command, TimeSpan deadline)
+    internal static SetupResult RunBounded(Action command, TimeSpan deadline)
     {
         if (command == null) throw new ArgumentNullException(nameof(command));
         if (deadline <= TimeSpan.Zero || deadline.TotalMilliseconds > int.MaxValue)
             throw new ArgumentOutOfRangeException(nameof(deadline));
-        var result = Caldaro.Setup.SetupResult.ServiceControlUnavailable;
-        var worker = new System.Threading.Thread(() =>
+        var result = SetupResult.ServiceControlUnavailable;
+        var worker = new Thread(() =>
         {
-            try { command(); result = Caldaro.Setup.SetupResult.Success; }
+            try { command(); result = SetupResult.Success; }
             catch (Exception exception) { result = Classify(exception); }
         }) { IsBackground = true, Name = "Caldaro installation command" };
         worker.Start();
         // result is read only after Join succeeds, so the worker's write is visible here.
-        return worker.Join(deadline) ? result : Caldaro.Setup.SetupResult.ServiceControlUnavailable;
+        return worker.Join(deadline) ? result : SetupResult.ServiceControlUnavailable;
     }
 
     internal static void VerifyVersions(Version expected, Version executable, Version core)
     {
         // The package version, this executable and the core assembly must all match exactly.
         if (expected == null || expected != executable || expected != core)
-            throw new Caldaro.Setup.SetupFailure(Caldaro.Setup.SetupResult.PackageMismatch);
+            throw new SetupFailure(SetupResult.PackageMismatch);
     }
 
     internal static void Prepare(
@@ -328,13 +328,13 @@ internal static class InstallationCommand
         SetupAttempt? attempt;
         // A missing record file or folder means no valid setup attempt, not a storage fault.
         try { attempt = readAttempt(); }
-        catch (FileNotFoundException) { throw new Caldaro.Setup.SetupFailure(Caldaro.Setup.SetupResult.ControlInvalid); }
-        catch (DirectoryNotFoundException) { throw new Caldaro.Setup.SetupFailure(Caldaro.Setup.SetupResult.ControlInvalid); }
+        catch (FileNotFoundException) { throw new SetupFailure(SetupResult.ControlInvalid); }
+        catch (DirectoryNotFoundException) { throw new SetupFailure(SetupResult.ControlInvalid); }
         if (attempt is null)
-            throw new Caldaro.Setup.SetupFailure(Caldaro.Setup.SetupResult.ControlInvalid);
+            throw new SetupFailure(SetupResult.ControlInvalid);
         // The directory is prepared only for the attempt whose version matches this package.
         if (attempt.Version != expected)
-            throw new Caldaro.Setup.SetupFailure(Caldaro.Setup.SetupResult.PackageMismatch);
+            throw new SetupFailure(SetupResult.PackageMismatch);
         ensureProtectedDirectory();
     }
 
@@ -359,13 +359,13 @@ internal static class InstallationCommand
                     var failure = ServiceVersionCheck.FailureCode(response.Status, expected, expected);
                     if (failure == null) break;
                     if (failure == "service_version_mismatch")
-                        throw new Caldaro.Setup.SetupFailure(Caldaro.Setup.SetupResult.PackageMismatch);
+                        throw new SetupFailure(SetupResult.PackageMismatch);
                 }
             }
             catch (InvalidDataException) { throw; }
             catch (Win32Exception exception) when (exception.NativeErrorCode != 5)
             {
-                throw new Caldaro.Setup.SetupFailure(Caldaro.Setup.SetupResult.ServiceControlUnavailable);
+                throw new SetupFailure(SetupResult.ServiceControlUnavailable);
             }
             catch (Exception exception) when (
                 exception is IOException || exception is System.TimeoutException) { }
@@ -373,26 +373,26 @@ internal static class InstallationCommand
         }
     }
 
-    internal static Caldaro.Setup.SetupResult Classify(Exception exception)
+    internal static SetupResult Classify(Exception exception)
     {
         if (exception is OperationCanceledException or System.TimeoutException)
-            return Caldaro.Setup.SetupResult.ServiceControlUnavailable;
-        return Caldaro.Setup.SetupFailure.Classify(exception);
+            return SetupResult.ServiceControlUnavailable;
+        return SetupFailure.Classify(exception);
     }
 
-    internal static string FailureMessage(Caldaro.Setup.SetupResult result)
+    internal static string FailureMessage(SetupResult result)
     {
         return result switch
         {
-            Caldaro.Setup.SetupResult.PackageMismatch =>
+            SetupResult.PackageMismatch =>
                 "setup_package_mismatch: Caldaro's installed components do not match this package. Run the intended Setup again. Keep saved work.",
-            Caldaro.Setup.SetupResult.ControlInvalid =>
+            SetupResult.ControlInvalid =>
                 "setup_control_invalid: Caldaro's installation control record is missing or invalid. Run the intended Setup again. Keep saved work.",
-            Caldaro.Setup.SetupResult.PermissionDenied =>
+            SetupResult.PermissionDenied =>
                 "setup_permission_denied: Windows denied access needed to prepare or verify Caldaro. Check permissions and rerun Setup as an administrator. Keep saved work.",
-            Caldaro.Setup.SetupResult.StorageFailed =>
+            SetupResult.StorageFailed =>
                 "setup_storage_failed: Caldaro's installation files could not be read or prepared. Check available storage and folder access, then rerun Setup. Keep saved work.",
-            Caldaro.Setup.SetupResult.ServiceControlUnavailable =>
+            SetupResult.ServiceControlUnavailable =>
                 "service_control_unavailable: Caldaro's local control service did not become available in time. Wait for other installation activity to finish, then rerun Setup. Keep saved work.",
             _ =>
                 "setup_control_failed: Caldaro could not prepare or verify local control. Run the intended Setup again. Keep saved work."
