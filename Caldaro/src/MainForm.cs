@@ -7,7 +7,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -587,8 +586,8 @@ namespace Caldaro
             string message = string.Empty;
             // Both versions are read from the running assemblies. The check compares them against
             // what the service reports about itself.
-            System.Version serviceVersion = typeof(MainForm).Assembly.GetName().Version;
-            System.Version requiredCoreVersion = typeof(ServiceVersionCheck).Assembly.GetName().Version;
+            Version serviceVersion = typeof(MainForm).Assembly.GetName().Version;
+            Version requiredCoreVersion = typeof(ServiceVersionCheck).Assembly.GetName().Version;
             // The notices are ranked: a version mismatch hides every other notice, then sign-in
             // waits and cancellations, then the service's own error, then a missing configuration.
             if (ServiceVersionCheck.FailureCode(status, serviceVersion, requiredCoreVersion)
@@ -1555,12 +1554,12 @@ namespace Caldaro
             nextJobsButton = new Button { Text = "Next" };
             jobPageLabel = new Label { Text = "Loading jobs…", AutoSize = true,
                 Margin = new Padding(0, 8, 12, 0) };
-            // Previous is clamped at zero. Next adds 30 without checking the end;
+            // Previous is clamped at zero. Next adds a page without checking the end;
             // RefreshHistoryAsync adopts the offset the service returns.
             previousJobsButton.Click += async (sender, args) =>
-            { jobOffset = Math.Max(0, jobOffset - 30); historyGeneration++; resetJobScroll = true; await RefreshHistoryAsync(); };
+            { jobOffset = Math.Max(0, jobOffset - ServiceHistoryQuery.JobPageSize); historyGeneration++; resetJobScroll = true; await RefreshHistoryAsync(); };
             nextJobsButton.Click += async (sender, args) =>
-            { jobOffset += 30; historyGeneration++; resetJobScroll = true; await RefreshHistoryAsync(); };
+            { jobOffset += ServiceHistoryQuery.JobPageSize; historyGeneration++; resetJobScroll = true; await RefreshHistoryAsync(); };
             paging.Controls.Add(previousJobsButton);
             paging.Controls.Add(nextJobsButton);
             paging.Controls.Add(jobPageLabel);
@@ -1595,9 +1594,9 @@ namespace Caldaro
             nextActivityButton = new Button { Text = "Next" };
             activityPageLabel = new Label { AutoSize = true, Margin = new Padding(0, 8, 0, 0) };
             previousActivityButton.Click += async (sender, args) =>
-            { activityOffset = Math.Max(0, activityOffset - 20); historyGeneration++; await RefreshHistoryAsync(); };
+            { activityOffset = Math.Max(0, activityOffset - ServiceHistoryQuery.ActivityPageSize); historyGeneration++; await RefreshHistoryAsync(); };
             nextActivityButton.Click += async (sender, args) =>
-            { activityOffset += 20; historyGeneration++; await RefreshHistoryAsync(); };
+            { activityOffset += ServiceHistoryQuery.ActivityPageSize; historyGeneration++; await RefreshHistoryAsync(); };
             navigation.Controls.Add(previousActivityButton);
             navigation.Controls.Add(nextActivityButton);
             navigation.Controls.Add(activityPageLabel);
@@ -1732,12 +1731,12 @@ namespace Caldaro
             bool ready = currentStatus != null && currentStatus.ProcessingReady
                 && !operationInProgress && !historyRefreshInProgress;
             previousJobsButton.Enabled = ready && jobOffset > 0;
-            // 30 is the job page size and 20 is the activity page size, the same steps the
-            // Previous and Next handlers use. Next is enabled only while another full or partial
-            // page remains; for example, offset 30 with 60 jobs leaves Next off.
-            nextJobsButton.Enabled = ready && jobOffset + 30 < jobCount;
+            // The page sizes are the same steps the Previous and Next handlers use. Next is enabled
+            // only while another full or partial page remains; for example, offset 30 with 60 jobs
+            // leaves Next off.
+            nextJobsButton.Enabled = ready && jobOffset + ServiceHistoryQuery.JobPageSize < jobCount;
             previousActivityButton.Enabled = ready && activityOffset > 0;
-            nextActivityButton.Enabled = ready && activityOffset + 20 < activityCount;
+            nextActivityButton.Enabled = ready && activityOffset + ServiceHistoryQuery.ActivityPageSize < activityCount;
             jobsGrid.Enabled = currentStatus != null && currentStatus.ProcessingReady
                 && !operationInProgress;
         }
@@ -1950,9 +1949,9 @@ namespace Caldaro
         {
             jobsGrid.ColumnHeadersHeight = DisplayScaling.Scale(38, dpi);
             jobsGrid.RowTemplate.Height = DisplayScaling.Scale(42, dpi);
-            foreach (object row in jobsGrid.Rows)
+            foreach (DataGridViewRow row in jobsGrid.Rows)
             {
-                ((DataGridViewRow)row).Height = jobsGrid.RowTemplate.Height;
+                row.Height = jobsGrid.RowTemplate.Height;
             }
             int pad = DisplayScaling.Scale(4, dpi);
             jobsGrid.DefaultCellStyle.Padding = new Padding(pad);
@@ -2676,8 +2675,8 @@ namespace Caldaro
                 // Editor fields are overwritten from the saved profile only when the user is not
                 // editing, or right after folders were applied with no login edit pending.
                 // Otherwise each status tick would wipe a draft.
-                if ((!(networkEditing || networkAccessDirty)
-                    || (appliedFolders && !networkLoginDirty)))
+                if (!(networkEditing || networkAccessDirty)
+                    || (appliedFolders && !networkLoginDirty))
                 {
                     string[] roots = SelectedNetworkRoots();
                     // The access mode and main user come from the profile of the first root. When
@@ -2910,7 +2909,7 @@ namespace Caldaro
                 // only when none was reported, so applying folders never changes the server
                 // addresses.
                 AppConfiguration configuration = new AppConfiguration {
-                    SchemaVersion = 2,
+                    SchemaVersion = AppConfiguration.CurrentSchemaVersion,
                     InputFolder = inputFolderTextBox.Text,
                     OutputFolder = outputFolderTextBox.Text,
                     Endpoints = currentStatus?.Configuration?.Endpoints

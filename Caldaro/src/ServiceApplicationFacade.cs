@@ -1,10 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Reflection;
-using System.Runtime.ConstrainedExecution;
-using System.Security.Authentication;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Diagnostics;
 using System.IO;
@@ -339,7 +334,7 @@ namespace Caldaro
             var agent = Path.Combine(folder, "Caldaro.SessionAgent.exe");
             if (!File.Exists(agent))
                 throw new InvalidOperationException();
-            object shellApp = null, shellDocument = null, view = null, item = null, automation = null, application = null;
+            object shellApp = null, shellDocument = null, browser = null, shellView = null, folderView = null, application = null;
             try
             {
                 shellApp = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39"), true));
@@ -350,13 +345,13 @@ namespace Caldaro
                 // whose token was checked.
                 if (returnedWindow != unchecked((int)(uint)shell.ToInt64()))
                     throw new InvalidOperationException();
-                var service = new Guid("4C96BE40-915C-11CF-99D3-00AA004AE837");
-                var serviceProviderIid = typeof(IShellBrowser).GUID;
-                view = ((IShellServiceProvider)shellDocument).QueryService(ref service, ref serviceProviderIid);
-                item = ((IShellBrowser)view).QueryActiveShellView();
-                var folderViewIid = new Guid("00020400-0000-0000-C000-000000000046");
-                automation = ((IShellView)item).GetItemObject(0, ref folderViewIid);
-                application = ((IShellFolderView)automation).Application;
+                var topLevelBrowser = new Guid("4C96BE40-915C-11CF-99D3-00AA004AE837");
+                var shellBrowserIid = typeof(IShellBrowser).GUID;
+                browser = ((IShellServiceProvider)shellDocument).QueryService(ref topLevelBrowser, ref shellBrowserIid);
+                shellView = ((IShellBrowser)browser).QueryActiveShellView();
+                var dispatchIid = new Guid("00020400-0000-0000-C000-000000000046");
+                folderView = ((IShellView)shellView).GetItemObject(0, ref dispatchIid);
+                application = ((IShellFolderView)folderView).Application;
                 ((IShellDispatch)application).ShellExecute(agent, string.Empty, folder, "open", 0);
                 return sid;
             }
@@ -364,7 +359,7 @@ namespace Caldaro
             {
                 // Releases in reverse order of acquisition. This runs on both success and failure,
                 // so no COM reference outlives the call.
-                foreach (var value in new[] { application, automation, item, view, shellDocument, shellApp })
+                foreach (var value in new[] { application, folderView, shellView, browser, shellDocument, shellApp })
                     if (value != null && Marshal.IsComObject(value))
                         Marshal.ReleaseComObject(value);
             }
