@@ -15,7 +15,7 @@ namespace Caldaro.Core.Configuration
         /// Returns null when the directory does not exist, meaning there is no retained state to
         /// protect; otherwise returns the loaded configuration, which may itself be null.
         /// </summary>
-        public AppConfiguration Validate(string directory, CancellationToken cancellationToken, Core.Security.ISecretProtector secretProtector = null)
+        public AppConfiguration Validate(string directory, CancellationToken cancellationToken, ISecretProtector secretProtector = null)
         {
             FileAttributes attributes;
             try { attributes = File.GetAttributes(directory); }

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 
 namespace Caldaro.Core.Configuration
@@ -24,14 +29,14 @@ namespace Caldaro.Core.Configuration
 
         public static SetupAttempt Create(Version version, string productCode, Guid nonce)
         {
-            Guid upgradeCode;
+            Guid parsedProductCode;
             // Version needs all four components (Revision >= 0) so that ToString(4) in Encode
             // cannot throw.
-            if (version == null || version.Revision < 0 || !Guid.TryParse(productCode, out upgradeCode) || upgradeCode == Guid.Empty || nonce == Guid.Empty)
+            if (version == null || version.Revision < 0 || !Guid.TryParse(productCode, out parsedProductCode) || parsedProductCode == Guid.Empty || nonce == Guid.Empty)
             { throw new InvalidDataException("The installation attempt is invalid."); }
             // Stored as braced upper-case text, e.g. "{0A1B...}", so Encode gives one spelling
             // whatever form was passed in.
-            return new SetupAttempt { Version = version, ProductCode = upgradeCode.ToString("B").ToUpperInvariant(), Nonce = nonce };
+            return new SetupAttempt { Version = version, ProductCode = parsedProductCode.ToString("B").ToUpperInvariant(), Nonce = nonce };
         }
 
         public string Encode()
@@ -56,13 +61,13 @@ namespace Caldaro.Core.Configuration
                     string raw = reader.ReadToEnd();
                     string[] parts = raw.Split('\n');
                     Version version;
-                    Guid upgradeCode, nonce;
+                    Guid parsedProductCode, nonce;
                     if (parts.Length != 5 || parts[0] != "caldaro-setup-v1" || parts[4] != "" ||
                         !Version.TryParse(parts[1], out version) || version.Revision < 0 ||
-                        !Guid.TryParse(parts[2], out upgradeCode) || upgradeCode == Guid.Empty ||
+                        !Guid.TryParse(parts[2], out parsedProductCode) || parsedProductCode == Guid.Empty ||
                         !Guid.TryParse(parts[3], out nonce) || nonce == Guid.Empty)
                     { throw new InvalidDataException("The installation attempt is invalid."); }
-                    SetupAttempt attempt = new SetupAttempt { Version = version, ProductCode = upgradeCode.ToString("B").ToUpperInvariant(), Nonce = nonce };
+                    SetupAttempt attempt = new SetupAttempt { Version = version, ProductCode = parsedProductCode.ToString("B").ToUpperInvariant(), Nonce = nonce };
                     // Re-encoding and comparing rejects any non-canonical spelling, such as
                     // lower-case GUIDs, extra whitespace or CRLF line ends.
                     if (attempt.Encode() != raw) { throw new InvalidDataException("The installation attempt is not canonical."); }
@@ -96,30 +101,30 @@ namespace Caldaro.Core.Configuration
             if (Directory.Exists(directory)) { RejectRedirected(directory); }
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                var security = new System.Security.AccessControl.DirectorySecurity();
+                var security = new DirectorySecurity();
                 // Inheritance from the parent is cut and the inherited rules dropped, so only the
                 // rules added here apply.
                 security.SetAccessRuleProtection(true, false);
-                foreach (System.Security.Principal.WellKnownSidType sid in new[] {
-                    System.Security.Principal.WellKnownSidType.LocalSystemSid,
-                    System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid })
+                foreach (WellKnownSidType sid in new[] {
+                    WellKnownSidType.LocalSystemSid,
+                    WellKnownSidType.BuiltinAdministratorsSid })
                 {
-                    security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                        new System.Security.Principal.SecurityIdentifier(sid, null),
-                        System.Security.AccessControl.FileSystemRights.FullControl,
-                        System.Security.AccessControl.InheritanceFlags.ObjectInherit |
-                            System.Security.AccessControl.InheritanceFlags.ContainerInherit,
-                        System.Security.AccessControl.PropagationFlags.None,
-                        System.Security.AccessControl.AccessControlType.Allow));
+                    security.AddAccessRule(new FileSystemAccessRule(
+                        new SecurityIdentifier(sid, null),
+                        FileSystemRights.FullControl,
+                        InheritanceFlags.ObjectInherit |
+                            InheritanceFlags.ContainerInherit,
+                        PropagationFlags.None,
+                        AccessControlType.Allow));
                 }
                 // Everyone gets read access only; only LocalSystem and Administrators may write.
-                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                    new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
-                    System.Security.AccessControl.FileSystemRights.ReadAndExecute,
-                    System.Security.AccessControl.InheritanceFlags.ObjectInherit |
-                        System.Security.AccessControl.InheritanceFlags.ContainerInherit,
-                    System.Security.AccessControl.PropagationFlags.None,
-                    System.Security.AccessControl.AccessControlType.Allow));
+                security.AddAccessRule(new FileSystemAccessRule(
+                    new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                    FileSystemRights.ReadAndExecute,
+                    InheritanceFlags.ObjectInherit |
+                        InheritanceFlags.ContainerInherit,
+                    PropagationFlags.None,
+                    AccessControlType.Allow));
                 Directory.CreateDirectory(directory, security);
                 // CreateDirectory does not change an existing folder's ACL, so the rules are
                 // applied again explicitly.
@@ -137,21 +142,21 @@ namespace Caldaro.Core.Configuration
             WriteAtomic(path, value);
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                var security = new System.Security.AccessControl.FileSecurity();
+                var security = new FileSecurity();
                 security.SetAccessRuleProtection(true, false);
-                foreach (System.Security.Principal.WellKnownSidType sid in new[] {
-                    System.Security.Principal.WellKnownSidType.LocalSystemSid,
-                    System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid })
+                foreach (WellKnownSidType sid in new[] {
+                    WellKnownSidType.LocalSystemSid,
+                    WellKnownSidType.BuiltinAdministratorsSid })
                 {
-                    security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                        new System.Security.Principal.SecurityIdentifier(sid, null),
-                        System.Security.AccessControl.FileSystemRights.FullControl,
-                        System.Security.AccessControl.AccessControlType.Allow));
+                    security.AddAccessRule(new FileSystemAccessRule(
+                        new SecurityIdentifier(sid, null),
+                        FileSystemRights.FullControl,
+                        AccessControlType.Allow));
                 }
-                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                    new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
-                    System.Security.AccessControl.FileSystemRights.ReadAndExecute,
-                    System.Security.AccessControl.AccessControlType.Allow));
+                security.AddAccessRule(new FileSystemAccessRule(
+                    new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                    FileSystemRights.ReadAndExecute,
+                    AccessControlType.Allow));
                 File.SetAccessControl(path, security);
             }
         }
@@ -196,19 +201,19 @@ namespace Caldaro.Core.Configuration
         internal string ServicePath { get; private set; }
         internal SetupProcessIdentity[] Processes { get; private set; }
         internal bool ExitVerified { get; private set; }
-        internal SetupProcessEvidence(SetupAttempt attempt, string servicePath, System.Collections.Generic.IEnumerable<SetupProcessIdentity> processes, bool exitVerified = false)
+        internal SetupProcessEvidence(SetupAttempt attempt, string servicePath, IEnumerable<SetupProcessIdentity> processes, bool exitVerified = false)
         {
             Attempt = attempt ?? throw new ArgumentNullException("attempt");
             ServicePath = Path.GetFullPath(servicePath);
             // The raw argument must be rooted; a relative path would otherwise pass after
             // GetFullPath.
             if (!Path.IsPathRooted(servicePath) || !string.Equals(Path.GetFileName(ServicePath), "Caldaro.Service.exe", StringComparison.OrdinalIgnoreCase)) { throw Invalid(); }
-            SetupProcessIdentity[] normalized = processes == null ? null : System.Linq.Enumerable.ToArray(processes);
+            SetupProcessIdentity[] normalized = processes == null ? null : processes.ToArray();
             if (normalized == null) { throw new ArgumentNullException("processes"); }
             Processes = normalized;
             // At most 32 entries, each with positive id and creation time, and process ids must be
             // unique.
-            if (Processes.Length > MaximumProcesses || Array.Exists(Processes, value => value == null || value.ProcessId <= 0 || value.CreationTime <= 0) || System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(Processes, value => value.ProcessId))) != Processes.Length) { throw Invalid(); }
+            if (Processes.Length > MaximumProcesses || Array.Exists(Processes, value => value == null || value.ProcessId <= 0 || value.CreationTime <= 0) || Processes.Select(value => value.ProcessId).Distinct().Count() != Processes.Length) { throw Invalid(); }
             ExitVerified = exitVerified;
         }
         internal string Encode()
@@ -247,11 +252,11 @@ namespace Caldaro.Core.Configuration
             if (lines.Length < 4 || !int.TryParse(lines[2], NumberStyles.None, CultureInfo.InvariantCulture, out count) || count < 0 || count > MaximumProcesses || lines.Length != count + 4 || lines[lines.Length - 1] != "" || (lines[1] != "captured" && lines[1] != "exited")) { throw Invalid(); }
             string path;
             try { path = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(lines[0])); }
-            catch (Exception ex) when (ex is FormatException || ex is System.Text.DecoderFallbackException) { throw Invalid(); }
+            catch (Exception ex) when (ex is FormatException || ex is DecoderFallbackException) { throw Invalid(); }
             // The stored path must name the same service executable as the caller's, compared
             // case-insensitively.
             if (!string.Equals(path, Path.GetFullPath(servicePath), StringComparison.OrdinalIgnoreCase)) { throw Invalid(); }
-            var processes = new System.Collections.Generic.List<SetupProcessIdentity>();
+            var processes = new List<SetupProcessIdentity>();
             for (int index = 0; index < count; index++)
             {
                 string[] parts = lines[index + 3].Split(':');
@@ -323,7 +328,7 @@ namespace Caldaro.Core.Configuration
             if (tail[1] != "absent") { if (!uint.TryParse(tail[1], NumberStyles.None, CultureInfo.InvariantCulture, out start)) { throw Invalid(); } original = start; }
             string path;
             try { path = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(tail[0])); }
-            catch (Exception ex) when (ex is FormatException || ex is System.Text.DecoderFallbackException) { throw Invalid(); }
+            catch (Exception ex) when (ex is FormatException || ex is DecoderFallbackException) { throw Invalid(); }
             if (!string.Equals(path, Path.GetFullPath(servicePath), StringComparison.OrdinalIgnoreCase)) { throw Invalid(); }
             SetupServiceStartEvidence evidence = new SetupServiceStartEvidence(stored, path, original, tail[2] == "pending");
             if (evidence.Encode() != text) { throw Invalid(); }
@@ -342,7 +347,7 @@ namespace Caldaro.Core.Configuration
             Source = source; Destination = destination;
             // The key is an upper-case hex SHA-256 of both paths upper-cased and joined with NUL,
             // so it ignores path case.
-            using (var sha = System.Security.Cryptography.SHA256.Create()) { Key = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(source.ToUpperInvariant() + "\0" + destination.ToUpperInvariant()))).Replace("-", ""); }
+            using (var sha = SHA256.Create()) { Key = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(source.ToUpperInvariant() + "\0" + destination.ToUpperInvariant()))).Replace("-", ""); }
         }
         internal bool AffectsDirectory(string directory, Func<string, string[]> volumePaths = null)
         {
@@ -377,7 +382,7 @@ namespace Caldaro.Core.Configuration
             if (entries == null) { return new PendingSetupOperation[0]; }
             // Entries come as source and destination pairs, so an odd count is invalid.
             if (entries.Length > 16384 || entries.Length % 2 != 0) { throw Invalid(); }
-            var parsed = new System.Collections.Generic.List<PendingSetupOperation>();
+            var parsed = new List<PendingSetupOperation>();
             for (int index = 0; index < entries.Length; index += 2)
             {
                 string source = Normalize(entries[index], false);

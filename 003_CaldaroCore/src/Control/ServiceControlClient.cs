@@ -52,7 +52,7 @@ namespace Caldaro.Core.Control
                         pipe,
                         Serialization.ToJsonBytes(request),
                         cancellationToken,
-                        65536)
+                        ServiceControlFraming.MaximumMessageBytes)
                     .ConfigureAwait(false);
                 // The size allowed for a reply depends on the command, because some commands, such
                 // as history, return more data than others.

@@ -248,7 +248,7 @@ namespace Caldaro.Core.Control
             Stream pipe,
             ServiceControlResponse response,
             CancellationToken cancellationToken,
-            int limit = 65536)
+            int limit = ServiceControlFraming.MaximumMessageBytes)
         {
             using var writeBudget = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             writeBudget.CancelAfter(frameTimeout);

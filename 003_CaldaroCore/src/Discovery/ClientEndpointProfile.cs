@@ -73,7 +73,7 @@ namespace Caldaro.Core.Discovery
 
         internal static EndpointDocumentValidator CreateValidator()
         {
-            var fields = Caldaro.Core.Discovery.DirectoryJson.ReadObject(ReadResource("production-key.json"), 2048,
+            var fields = DirectoryJson.ReadObject(ReadResource("production-key.json"), 2048,
                 "key_id", "modulus_base64", "exponent_base64");
             return new EndpointDocumentValidator(DirectoryJson.String(fields, "key_id", 64),
                 Convert.FromBase64String(DirectoryJson.String(fields, "modulus_base64", 512)),

@@ -63,8 +63,8 @@ namespace Caldaro.Core.Discovery
                 // only because this class wrote it.
                 var document = validator.Validate(envelope);
                 DateTime acceptedAt = DirectoryJson.Timestamp(DirectoryJson.String(fields, "accepted_at_utc", 32));
-                string checked_ = OptionalString(fields["last_checked_at_utc"], 32);
-                DateTime? checkedAt = checked_ == null ? (DateTime?)null : DirectoryJson.Timestamp(checked_);
+                string lastChecked = OptionalString(fields["last_checked_at_utc"], 32);
+                DateTime? checkedAt = lastChecked == null ? (DateTime?)null : DirectoryJson.Timestamp(lastChecked);
                 string eTag = OptionalString(fields["etag"], 256);
                 string source = DirectoryJson.String(fields, "source", 16);
                 if (source != "built_in" && source != "downloaded") throw new EndpointDiscoveryException("invalid_cache");
@@ -112,9 +112,9 @@ namespace Caldaro.Core.Discovery
         /// </summary>
         internal static bool IsSafeETag(string value)
         {
-            System.Net.Http.Headers.EntityTagHeaderValue parsed;
+            EntityTagHeaderValue parsed;
             if (string.IsNullOrEmpty(value) || value.Length > 256 ||
-                !System.Net.Http.Headers.EntityTagHeaderValue.TryParse(value, out parsed) || parsed.Tag == "*") return false;
+                !EntityTagHeaderValue.TryParse(value, out parsed) || parsed.Tag == "*") return false;
             foreach (char c in value)
             {
                 if (c < 0x21 || c > 0x7e) return false;

@@ -134,7 +134,7 @@ namespace Caldaro.Core.Discovery
                         if (response.Content == null || response.Content.Headers.ContentType == null ||
                             !string.Equals(response.Content.Headers.ContentType.MediaType, "application/json", StringComparison.OrdinalIgnoreCase) ||
                             response.Content.Headers.ContentEncoding.Count != 0 ||
-                            response.Content.Headers.ContentLength > 32768) throw new EndpointDiscoveryException("invalid_response");
+                            response.Content.Headers.ContentLength > EndpointDocumentValidator.MaximumEnvelopeBytes) throw new EndpointDiscoveryException("invalid_response");
                         string charset = response.Content.Headers.ContentType.CharSet;
                         if (charset != null && !string.Equals(charset.Trim('"'), "utf-8", StringComparison.OrdinalIgnoreCase))
                             throw new EndpointDiscoveryException("invalid_response");
@@ -150,7 +150,7 @@ namespace Caldaro.Core.Discovery
                                 if (read == 0) break;
                                 // Counts the bytes actually received, because ContentLength can be
                                 // missing or wrong.
-                                if (buffer.Length + read > 32768) throw new EndpointDiscoveryException("response_too_large");
+                                if (buffer.Length + read > EndpointDocumentValidator.MaximumEnvelopeBytes) throw new EndpointDiscoveryException("response_too_large");
                                 buffer.Write(chunk, 0, read);
                             }
                             raw = buffer.ToArray();

@@ -408,7 +408,7 @@ namespace Caldaro.Core.Files
         {
             // Only ASCII letters, digits, '-' and '_' are allowed, up to 60 characters, so the
             // name can be used as a filename on any platform.
-            if (string.IsNullOrEmpty(value) || value.Length > 60
+            if (string.IsNullOrEmpty(value) || value.Length > WorkPathPolicy.MaximumJobNameLength
                 || !value.All(c => (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z')
                     || (c >= '0' && c <= '9') || c == '-' || c == '_'))
                 return false;

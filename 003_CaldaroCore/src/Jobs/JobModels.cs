@@ -43,111 +43,111 @@ namespace Caldaro.Core.Jobs
         }
 
         [DataMember(Name = "schema_version", Order = 1)]
-        public Int32 SchemaVersion { get; set; }
+        public int SchemaVersion { get; set; }
         [DataMember(Name = "job_id", Order = 2)]
         public Guid JobId { get; set; }
         [DataMember(Name = "accepted_at_utc", Order = 3)]
         public DateTime AcceptedAtUtc { get; set; }
         [DataMember(Name = "source_path", Order = 4)]
-        public String SourcePath { get; set; }
+        public string SourcePath { get; set; }
         [DataMember(Name = "source_length", Order = 5)]
-        public Int64 SourceLength { get; set; }
+        public long SourceLength { get; set; }
         [DataMember(Name = "source_last_write_utc", Order = 6)]
         public DateTime SourceLastWriteUtc { get; set; }
         [DataMember(Name = "source_sha256", Order = 7)]
-        public String SourceSha256 { get; set; }
+        public string SourceSha256 { get; set; }
         /// <summary>
         /// Members marked EmitDefaultValue = false are left out when null or zero, so a reader must
         /// treat a missing member as the default rather than as an error.
         /// </summary>
         [DataMember(Name = "operation", Order = 8, EmitDefaultValue = false)]
-        public String Operation { get; set; }
+        public string Operation { get; set; }
         /// <summary>
         /// Order numbers jump from 8 to 13. Order only sets the serialized sequence, so new members
         /// should take numbers above the highest in use.
         /// </summary>
         [DataMember(Name = "retry_count", Order = 13)]
-        public Int32 RetryCount { get; set; }
+        public int RetryCount { get; set; }
         [DataMember(Name = "next_attempt_utc", Order = 14, EmitDefaultValue = false)]
         public DateTime? NextAttemptUtc { get; set; }
         [DataMember(Name = "error_code", Order = 15, EmitDefaultValue = false)]
-        public String ErrorCode { get; set; }
+        public string ErrorCode { get; set; }
         [DataMember(Name = "error_message", Order = 16, EmitDefaultValue = false)]
-        public String ErrorMessage { get; set; }
+        public string ErrorMessage { get; set; }
         [DataMember(Name = "calculation_contract", Order = 17, EmitDefaultValue = false)]
-        public String CalculationContract { get; set; }
+        public string CalculationContract { get; set; }
         /// <summary>
         /// A zero version is not written at all, so it cannot be told apart from a version that was
         /// never set.
         /// </summary>
         [DataMember(Name = "calculation_version", Order = 18, EmitDefaultValue = false)]
-        public Int32 CalculationVersion { get; set; }
+        public int CalculationVersion { get; set; }
         [DataMember(Name = "installation_id", Order = 19, EmitDefaultValue = false)]
         public Guid InstallationId { get; set; }
         [DataMember(Name = "canonical_request", Order = 20, EmitDefaultValue = false)]
-        public String CanonicalRequest { get; set; }
+        public string CanonicalRequest { get; set; }
         [DataMember(Name = "transport_generation", Order = 21)]
-        public Int32 TransportGeneration { get; set; }
+        public int TransportGeneration { get; set; }
         [DataMember(Name = "request_spool_file", Order = 22, EmitDefaultValue = false)]
-        public String RequestSpoolFile { get; set; }
+        public string RequestSpoolFile { get; set; }
         [DataMember(Name = "server_accepted_at_utc", Order = 23, EmitDefaultValue = false)]
         public DateTime? ServerAcceptedAtUtc { get; set; }
         [DataMember(Name = "server_status", Order = 24, EmitDefaultValue = false)]
-        public String ServerStatus { get; set; }
+        public string ServerStatus { get; set; }
         [DataMember(Name = "active_endpoint", Order = 25, EmitDefaultValue = false)]
-        public String ActiveEndpoint { get; set; }
+        public string ActiveEndpoint { get; set; }
         [DataMember(Name = "last_server_communication_utc", Order = 26, EmitDefaultValue = false)]
         public DateTime? LastServerCommunicationUtc { get; set; }
         [DataMember(Name = "result_media_type", Order = 27, EmitDefaultValue = false)]
-        public String ResultMediaType { get; set; }
+        public string ResultMediaType { get; set; }
         [DataMember(Name = "result_byte_length", Order = 28, EmitDefaultValue = false)]
-        public Int64? ResultByteLength { get; set; }
+        public long? ResultByteLength { get; set; }
         [DataMember(Name = "result_sha256", Order = 29, EmitDefaultValue = false)]
-        public String ResultSha256 { get; set; }
+        public string ResultSha256 { get; set; }
         [DataMember(Name = "result_calculation_version", Order = 30, EmitDefaultValue = false)]
-        public String ResultCalculationVersion { get; set; }
+        public string ResultCalculationVersion { get; set; }
         [DataMember(Name = "result_spool_file", Order = 31, EmitDefaultValue = false)]
-        public String ResultSpoolFile { get; set; }
+        public string ResultSpoolFile { get; set; }
         [DataMember(Name = "result_received_at_utc", Order = 32, EmitDefaultValue = false)]
         public DateTime? ResultReceivedAtUtc { get; set; }
         [DataMember(Name = "delivery_stage", Order = 33, EmitDefaultValue = false)]
-        public String DeliveryStage { get; set; }
+        public string DeliveryStage { get; set; }
         [DataMember(Name = "acknowledgement_stage", Order = 34, EmitDefaultValue = false)]
-        public String AcknowledgementStage { get; set; }
+        public string AcknowledgementStage { get; set; }
         [DataMember(Name = "acknowledged_at_utc", Order = 35, EmitDefaultValue = false)]
         public DateTime? AcknowledgedAtUtc { get; set; }
         [DataMember(Name = "review_code", Order = 36, EmitDefaultValue = false)]
-        public String ReviewCode { get; set; }
+        public string ReviewCode { get; set; }
         [DataMember(Name = "review_message", Order = 37, EmitDefaultValue = false)]
-        public String ReviewMessage { get; set; }
+        public string ReviewMessage { get; set; }
         [DataMember(Name = "last_attempt_error_code", Order = 38, EmitDefaultValue = false)]
-        public String LastAttemptErrorCode { get; set; }
+        public string LastAttemptErrorCode { get; set; }
         [DataMember(Name = "last_attempt_error_message", Order = 39, EmitDefaultValue = false)]
-        public String LastAttemptErrorMessage { get; set; }
+        public string LastAttemptErrorMessage { get; set; }
         [DataMember(Name = "archive_path", Order = 40, EmitDefaultValue = false)]
-        public String ArchivePath { get; set; }
+        public string ArchivePath { get; set; }
         [DataMember(Name = "archive_completed_at_utc", Order = 41, EmitDefaultValue = false)]
         public DateTime? ArchiveCompletedAtUtc { get; set; }
         [DataMember(Name = "archive_next_attempt_utc", Order = 42, EmitDefaultValue = false)]
         public DateTime? ArchiveNextAttemptUtc { get; set; }
         [DataMember(Name = "archive_error_code", Order = 43, EmitDefaultValue = false)]
-        public String ArchiveErrorCode { get; set; }
+        public string ArchiveErrorCode { get; set; }
         /// <summary>
         /// Zero attempts are omitted, which reads back the same as a record that has never tried
         /// archiving.
         /// </summary>
         [DataMember(Name = "archive_attempt_count", Order = 44, EmitDefaultValue = false)]
-        public Int32 ArchiveAttemptCount { get; set; }
+        public int ArchiveAttemptCount { get; set; }
         [DataMember(Name = "retry_of_job_id", Order = 45, EmitDefaultValue = false)]
         public Guid? RetryOfJobId { get; set; }
         [DataMember(Name = "submission_rejected", Order = 46, EmitDefaultValue = false)]
-        public Boolean SubmissionRejected { get; set; }
+        public bool SubmissionRejected { get; set; }
 
         /// <summary>
         /// Not a DataMember, so it is never persisted; it must be filled in again after loading.
         /// Clone still copies it.
         /// </summary>
-        internal String JobName { get; set; }
+        internal string JobName { get; set; }
 
         /// <summary>
         /// With no acceptance time, the record is only consistent if no server status is set
@@ -155,7 +155,7 @@ namespace Caldaro.Core.Jobs
         /// PlatformMetadata recognises. A Local or Unspecified kind fails even when the instant is
         /// right.
         /// </summary>
-        internal Boolean HasValidServerAcceptance()
+        internal bool HasValidServerAcceptance()
         {
             if (!ServerAcceptedAtUtc.HasValue)
             {
@@ -258,22 +258,22 @@ namespace Caldaro.Core.Jobs
     /// </summary>
     public sealed class JobAcceptance
     {
-        public JobAcceptance(Boolean accepted, JobSnapshot job)
+        public JobAcceptance(bool accepted, JobSnapshot job)
         {
             Accepted = accepted;
             Job = job;
         }
 
-        public Boolean Accepted { get; private set; }
+        public bool Accepted { get; private set; }
         public JobSnapshot Job { get; private set; }
     }
 
     [Serializable]
     public sealed class JobStoreException : Exception
     {
-        public JobStoreException(String message) : base(message) { }
+        public JobStoreException(string message) : base(message) { }
 
-        public JobStoreException(String message, Exception innerException)
+        public JobStoreException(string message, Exception innerException)
             : base(message, innerException) { }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Caldaro.Core.Files;
@@ -37,13 +39,13 @@ namespace Caldaro.Core.Jobs
             }
             // The output stem is the full output directory joined with the job name from the LDS.
             // A stem that fails validation becomes a Failed job instead of an exception.
-            string outputStem = System.IO.Path.Combine(
-                System.IO.Path.GetFullPath(outputDirectory), jobName);
+            string outputStem = Path.Combine(
+                Path.GetFullPath(outputDirectory), jobName);
             try
             {
                 LdsOutputBundle.ValidateOutputStem(outputStem, jobId);
             }
-            catch (System.IO.InvalidDataException)
+            catch (InvalidDataException)
             {
                 return await RejectPlatformInputAsync(source, capturedInput, acceptedAtUtc, jobId,
                     installationId, "invalid_output_destination",
@@ -76,9 +78,9 @@ namespace Caldaro.Core.Jobs
                 }
 
                 JobRecord record = CreateRecord(source, acceptedAtUtc, jobId);
-                record.Operation = "lds";
+                record.Operation = JobOperations.Lds;
                 record.CanonicalRequest =
-                    System.Text.Encoding.UTF8.GetString(Serialization.ToJsonBytes(
+                    Encoding.UTF8.GetString(Serialization.ToJsonBytes(
                         new PlatformLdsInput { Lds = parsed.Text, OutputStem = outputStem }));
                 InitializeTransportMetadata(record, installationId);
                 return AddNew(record, JobState.Pending, capturedInput);
@@ -118,8 +120,8 @@ namespace Caldaro.Core.Jobs
                     return new JobAcceptance(false, CreateSnapshot(jobs[existing]));
                 }
                 JobRecord record = CreateRecord(source, acceptedAtUtc, jobId);
-                record.Operation = "lds";
-                record.CalculationContract = "lds";
+                record.Operation = JobOperations.Lds;
+                record.CalculationContract = JobOperations.Lds;
                 record.CalculationVersion = 1;
                 record.InstallationId = installationId;
                 record.TransportGeneration = 2;
@@ -337,7 +339,7 @@ namespace Caldaro.Core.Jobs
             {
                 throw new ArgumentException("A non-empty job ID is required.", "jobId");
             }
-            return System.IO.Path.Combine(ResultSpoolDirectory, GetResultSpoolFileName(jobId));
+            return Path.Combine(ResultSpoolDirectory, GetResultSpoolFileName(jobId));
         }
 
         public string GetResultTemporaryPath(Guid jobId)
@@ -351,7 +353,7 @@ namespace Caldaro.Core.Jobs
             {
                 throw new ArgumentException("A non-empty job ID is required.", "jobId");
             }
-            return System.IO.Path.Combine(RequestSpoolDirectory, GetRequestSpoolFileName(jobId));
+            return Path.Combine(RequestSpoolDirectory, GetRequestSpoolFileName(jobId));
         }
 
         public async Task<JobSnapshot> RecordPlatformRetryAsync(
@@ -404,7 +406,7 @@ namespace Caldaro.Core.Jobs
             try
             {
                 EnsureInitialized();
-                System.Collections.Generic.List<JobEntry> blocked = jobs.Values
+                List<JobEntry> blocked = jobs.Values
                     .Where(entry => entry.State == JobState.NeedsReview
                         && entry.Record.TransportGeneration == 2
                         && string.Equals(entry.Record.ReviewCode, "credential_blocked", StringComparison.Ordinal))
@@ -498,7 +500,7 @@ namespace Caldaro.Core.Jobs
         private static string CreateCanonicalRequest(JobRecord record)
         {
             PlatformLdsInput input = LdsOutputBundle.ReadInput(record);
-            return System.Text.Encoding.UTF8.GetString(Serialization.ToJsonBytes(input));
+            return Encoding.UTF8.GetString(Serialization.ToJsonBytes(input));
         }
 
         private static string GetRequestSpoolFileName(Guid jobId)
@@ -513,7 +515,7 @@ namespace Caldaro.Core.Jobs
 
         private string GetRequestSpoolPath(string fileName)
         {
-            return System.IO.Path.Combine(RequestSpoolDirectory, fileName);
+            return Path.Combine(RequestSpoolDirectory, fileName);
         }
 
         private static void RequirePlatformRecord(JobRecord record)
@@ -621,7 +623,7 @@ namespace Caldaro.Core.Jobs
                     // The saved spool must match the parent's recorded length and the 4 MiB bound
                     // before it is read whole into memory.
                     if (source.Length != parent.Record.SourceLength
-                        || source.Length > 4194304L)
+                        || source.Length > InputParser.MaximumInputBytes)
                         throw new InvalidOperationException(
                             "The saved LDS cannot be validated; no retry was created.");
                     using (MemoryStream buffer = new MemoryStream()) { source.CopyTo(buffer); input = buffer.ToArray(); }
@@ -634,9 +636,10 @@ namespace Caldaro.Core.Jobs
                 token.ThrowIfCancellationRequested();
                 JobRecord record = CreateRecord(identity, now, newId);
                 record.RetryOfJobId = parentId;
-                record.Operation = "lds";
+                record.Operation = JobOperations.Lds;
                 InitializeTransportMetadata(record, installationId);
-                // MANUAL_RETRY_VALIDATED_ENVELOPE: verify the saved stem parses (which also requires a job name), and derive the job folder from today's stored output setting.
+                // The saved input must still parse, which also requires a job name, and the job
+                // folder is derived from today's stored output setting.
                 InputParser parser = new InputParser();
                 InputParseResult stored = parser.Parse(input);
                 string errorCode = stored.ErrorCode;
@@ -645,10 +648,10 @@ namespace Caldaro.Core.Jobs
                 string outputStem = null;
                 if (jobName != null)
                 {
-                    outputStem = System.IO.Path.Combine(
-                        System.IO.Path.GetFullPath(outputDirectory), jobName);
+                    outputStem = Path.Combine(
+                        Path.GetFullPath(outputDirectory), jobName);
                     try { LdsOutputBundle.ValidateOutputStem(outputStem, newId); }
-                    catch (System.IO.InvalidDataException)
+                    catch (InvalidDataException)
                     {
                         errorCode = "invalid_output_destination";
                     }
@@ -665,17 +668,17 @@ namespace Caldaro.Core.Jobs
                         + "output folder before submitting again.");
                     return AddNew(record, JobState.Failed, input);
                 }
-                record.CanonicalRequest = System.Text.Encoding.UTF8.GetString(Serialization.ToJsonBytes(
+                record.CanonicalRequest = Encoding.UTF8.GetString(Serialization.ToJsonBytes(
                     new PlatformLdsInput { Lds = stored.Text, OutputStem = outputStem }));
                 return AddNew(record, JobState.Pending, input);
             }
             finally { mutationGate.Release(); }
         }
 
-        private static void ValidateRetryRelationships(System.Collections.Generic.Dictionary<Guid, JobRecord> records)
+        private static void ValidateRetryRelationships(Dictionary<Guid, JobRecord> records)
         {
-            System.Collections.Generic.HashSet<Guid> claimedParents = new System.Collections.Generic.HashSet<Guid>();
-            System.Collections.Generic.HashSet<Guid> provenRetries = new System.Collections.Generic.HashSet<Guid>();
+            HashSet<Guid> claimedParents = new HashSet<Guid>();
+            HashSet<Guid> provenRetries = new HashSet<Guid>();
             foreach (JobRecord record in records.Values.Where(record => record.RetryOfJobId.HasValue))
             {
                 JobRecord parent;
@@ -687,7 +690,7 @@ namespace Caldaro.Core.Jobs
                 {
                     throw RecoveryError("The retained retry does not have one matching failed parent attempt.");
                 }
-                System.Collections.Generic.HashSet<Guid> segment = new System.Collections.Generic.HashSet<Guid>();
+                HashSet<Guid> segment = new HashSet<Guid>();
                 JobRecord current = record;
                 // The walk up the parent chain stops at an ancestor that is already proven.
                 // Revisiting a job within the same walk means the chain has a cycle.

@@ -340,7 +340,7 @@ namespace Caldaro.Core.Jobs
 
             // The limit is 4,194,304 bytes (4 MiB). The same bound is checked on intake replay, on
             // manual retry and when reading the spool for the job name.
-            if (capturedInput != null && capturedInput.Length > 4194304)
+            if (capturedInput != null && capturedInput.Length > InputParser.MaximumInputBytes)
             {
                 throw new JobStoreException("Captured input exceeds the supported durable intake bound.");
             }
@@ -507,7 +507,7 @@ namespace Caldaro.Core.Jobs
         {
             return new JobRecord
             {
-                SchemaVersion = 6,
+                SchemaVersion = JobRecord.CurrentSchemaVersion,
                 JobId = jobId,
                 AcceptedAtUtc = acceptedAtUtc.ToUniversalTime(),
                 SourcePath = source.NormalizedPath,
@@ -578,7 +578,7 @@ namespace Caldaro.Core.Jobs
             {
                 throw new JobStoreException("Job record is empty: " + path);
             }
-            if (record.SchemaVersion != 6)
+            if (record.SchemaVersion != JobRecord.CurrentSchemaVersion)
             {
                 throw new JobStoreException("Unsupported job schema version "
                     + record.SchemaVersion + " at " + path);
@@ -851,7 +851,7 @@ namespace Caldaro.Core.Jobs
             // type.
             if (!HasPlatformResultMetadata(record)
                 || record.ResultByteLength.Value < 1L
-                || record.ResultByteLength.Value > 67108864L
+                || record.ResultByteLength.Value > PlatformMetadata.MaximumResultBytes
                 || !string.Equals(record.ResultMediaType, "application/zip", StringComparison.OrdinalIgnoreCase)
                 || !IsLowerHexSha256(record.ResultSha256)
                 || !PlatformMetadata.SafeText(record.ResultCalculationVersion, 64)
@@ -1007,7 +1007,7 @@ namespace Caldaro.Core.Jobs
                 if (capturedInput == null && record.RequestSpoolFile != null)
                 {
                     string path = GetRequestSpoolPath(record.RequestSpoolFile);
-                    if (new FileInfo(path).Length <= 4194304L)
+                    if (new FileInfo(path).Length <= InputParser.MaximumInputBytes)
                     {
                         capturedInput = File.ReadAllBytes(path);
                     }

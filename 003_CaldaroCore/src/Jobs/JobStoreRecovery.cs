@@ -155,9 +155,9 @@ namespace Caldaro.Core.Jobs
                 // of replacing the real record.
                 try { preserved = ReadRecoveryRecord(marker.Key); }
                 catch (JobStoreException) when ((hasCommitted || hasIntake)
-                                                && CurrentWritePrefix.IsTruncated<JobRecord>(marker.Key, 6, null))
+                                                && CurrentWritePrefix.IsTruncated<JobRecord>(marker.Key, JobRecord.CurrentSchemaVersion, null))
                 {
-                    if (!CurrentWritePrefix.IsTruncated<JobRecord>(marker.Key, 6,
+                    if (!CurrentWritePrefix.IsTruncated<JobRecord>(marker.Key, JobRecord.CurrentSchemaVersion,
                             hasCommitted ? committed : intake.Record))
                     {
                         throw RecoveryError("An interrupted write conflicts with the committed job identity.");
@@ -166,11 +166,10 @@ namespace Caldaro.Core.Jobs
                     continue;
                 }
                 RequireRecordName(path, preserved.JobId);
-                JobRecord preservedStatePosition = preserved;
                 JobState? preservedDestination =
                     GetInterruptedTransitionDestination(marker.Value, preserved);
                 JobState preservedState = preservedDestination ?? marker.Value;
-                ValidateRecord(preservedStatePosition, preservedState, path,
+                ValidateRecord(preserved, preservedState, path,
                     hasIntake ? intake.Input : null, hasIntake && !hasCommitted);
 
                 // When a committed record exists, the interrupted copy must share its frozen
@@ -193,11 +192,9 @@ namespace Caldaro.Core.Jobs
 
                 AddRecoveryIdentity(plan, records, sources, preserved);
                 queuePaths.Add(preserved.JobId, path);
-                JobState? preservedTransitionDestination = GetInterruptedTransitionDestination(marker.Value, preserved);
-                JobState destination = preservedTransitionDestination ?? marker.Value;
-                if (destination != marker.Value)
+                if (preservedState != marker.Value)
                 {
-                    finalDestinations.Add(preserved.JobId, GetRecordPath(destination, preserved.JobId));
+                    finalDestinations.Add(preserved.JobId, GetRecordPath(preservedState, preserved.JobId));
                 }
                 // With no other source for this job, the interrupted write is the only copy. It is
                 // moved into place to complete the rename that AtomicFile did not finish.
@@ -382,7 +379,7 @@ namespace Caldaro.Core.Jobs
             // A replayed intake must look freshly accepted: no retries, no server acceptance, no
             // schedule, no archive and no acknowledgement, and a pending record must be
             // awaiting_submission.
-            if (record.JobId != id || (input != null && input.Length > 4194304)
+            if (record.JobId != id || (input != null && input.Length > InputParser.MaximumInputBytes)
                 || record.RetryCount != 0 || record.ServerAcceptedAtUtc.HasValue || record.NextAttemptUtc.HasValue
                 || record.ArchivePath != null || record.AcknowledgedAtUtc.HasValue
                 || (state == JobState.Pending && record.DeliveryStage != "awaiting_submission"))

@@ -9,7 +9,7 @@ namespace Caldaro.Core.Jobs
 {
     internal sealed class RecentJobProjector
     {
-        internal const Int32 MaximumJobs = 30;
+        internal const int MaximumJobs = ServiceHistoryQuery.JobPageSize;
 
         private readonly JobDisplayStore display;
 
@@ -30,7 +30,7 @@ namespace Caldaro.Core.Jobs
                 throw new ArgumentException("The history query is invalid.");
             }
             // A null or whitespace-only search becomes empty, which matches every job.
-            var search = (query.Search ?? String.Empty).Trim();
+            var search = (query.Search ?? string.Empty).Trim();
             var values = jobs.ToArray();
             // Collects the ids of jobs that have a later retry pointing at them, across all input
             // rather than only the visible page, so an original is never offered for retry twice.
@@ -41,7 +41,7 @@ namespace Caldaro.Core.Jobs
             var rows = values
                 .Where(job => InHistory(job, now))
                 .Where(job => search.Length == 0 ||
-                    (job.Record.JobName ?? String.Empty).IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)
+                    (job.Record.JobName ?? string.Empty).IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)
                 .OrderByDescending(job => job.Record.AcceptedAtUtc)
                 .ThenBy(job => job.Record.JobId)
                 .Select(ProjectOne)
@@ -71,7 +71,7 @@ namespace Caldaro.Core.Jobs
         /// out 24 hours after acknowledgement, or failing that after archiving, or failing that
         /// after acceptance.
         /// </summary>
-        internal static Boolean InHistory(JobSnapshot job, DateTime now)
+        internal static bool InHistory(JobSnapshot job, DateTime now)
         {
             if (job.State != JobState.Completed && job.State != JobState.Failed)
             {
@@ -126,7 +126,7 @@ namespace Caldaro.Core.Jobs
         /// The checks run in priority order: a retry reports "original_attempt", because only an
         /// original attempt archives the input they share.
         /// </summary>
-        private static String ArchiveStateFor(JobSnapshot job)
+        private static string ArchiveStateFor(JobSnapshot job)
         {
             if (job.Record.RetryOfJobId.HasValue)
             {
@@ -168,10 +168,10 @@ namespace Caldaro.Core.Jobs
                 FeedbackState = metadata == null ? "missing" : metadata.FeedbackState,
                 CacheState = view.CacheState,
                 ObservedAtUtc = metadata == null ? (DateTime?)null : metadata.ObservedAtUtc,
-                FeedbackAtUtc = metadata == null ? (DateTime?)null : metadata.FeedbackAtUtc,
+                FeedbackAtUtc = metadata == null ? null : metadata.FeedbackAtUtc,
                 DetailsUnavailable = metadata == null || metadata.DetailsUnavailable,
                 RequestError = metadata == null || metadata.RequestError == null ? null :
-                    new Network.ApiError
+                    new ApiError
                     {
                         Code = metadata.RequestError.Code,
                         Message = metadata.RequestError.Message
@@ -184,7 +184,7 @@ namespace Caldaro.Core.Jobs
         /// shows as Failed. A queued job with no server acceptance time shows as "Queued"; every
         /// other non-terminal state falls through to "Publishing".
         /// </summary>
-        private static String StatusFor(JobSnapshot job)
+        private static string StatusFor(JobSnapshot job)
         {
             var record = job.Record;
             if (job.State == JobState.Failed || record.ServerStatus == "terminal_failed")
@@ -213,7 +213,7 @@ namespace Caldaro.Core.Jobs
         /// error adds one only when no feedback item has the same code and message, so a single
         /// error reported both ways is counted once.
         /// </summary>
-        private static Int32? MessageCount(JobDisplayRecord record)
+        private static int? MessageCount(JobDisplayRecord record)
         {
             if (record == null || record.Feedback == null && record.RequestError == null)
             {
@@ -227,7 +227,7 @@ namespace Caldaro.Core.Jobs
             return feedback + displayedError;
         }
 
-        private static String SourceName(String path)
+        private static string SourceName(string path)
         {
             // Takes the text after the last backslash or slash. With no separator, both searches
             // return -1, so the whole path is kept.
@@ -238,9 +238,9 @@ namespace Caldaro.Core.Jobs
         /// Only codes of 1 to 64 characters drawn from lowercase ASCII letters, digits and
         /// underscore are shown; anything else becomes null rather than being trimmed or escaped.
         /// </summary>
-        private static String SafeCode(String value)
+        private static string SafeCode(string value)
         {
-            if (String.IsNullOrEmpty(value) || value.Length > 64 ||
+            if (string.IsNullOrEmpty(value) || value.Length > 64 ||
                 !value.All(c => (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '_'))
             {
                 return null;
