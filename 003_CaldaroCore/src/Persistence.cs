@@ -131,7 +131,7 @@ namespace Caldaro.Core
         {
             return new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings
             {
-                DateTimeFormat = new DateTimeFormat("o", System.Globalization.CultureInfo.InvariantCulture),
+                DateTimeFormat = new DateTimeFormat("o", CultureInfo.InvariantCulture),
                 UseSimpleDictionaryFormat = true
             });
         }

@@ -44,7 +44,7 @@ namespace Caldaro.Core.Configuration
                 if (records.Any(record => record.InstallationId != identity.InstallationId) || (activation != null && activation.InstallationId != identity.InstallationId))
                 { throw new ConfigurationException("The retained queue does not belong to this installation identity."); }
             }
-            else if (configuration != null || activation != null || credentials.HasCredential || File.Exists(Path.Combine(directory, "network-access.bin")) || records.Count != 0 || queue.HasRetainedRecoveryData)
+            else if (configuration != null || activation != null || credentials.HasCredential || File.Exists(Path.Combine(directory, NetworkProfileStore.FileName)) || records.Count != 0 || queue.HasRetainedRecoveryData)
             {
                 throw new ConfigurationException("The retained installation identity is missing; Caldaro cannot replace it.");
             }
@@ -67,7 +67,7 @@ namespace Caldaro.Core.Configuration
                 cancellationToken.ThrowIfCancellationRequested();
                 // The display-cache entry is skipped only directly under the root, not in deeper
                 // folders.
-                if (root && string.Equals(entry.Name, "display-cache", StringComparison.OrdinalIgnoreCase)) { continue; }
+                if (root && string.Equals(entry.Name, MachineDataSecurity.OptionalDisplayDirectoryName, StringComparison.OrdinalIgnoreCase)) { continue; }
                 if ((entry.Attributes & FileAttributes.ReparsePoint) != 0) { throw new ConfigurationException("The retained machine state contains a redirected entry."); }
                 DirectoryInfo child = entry as DirectoryInfo;
                 if (child != null) { RejectRedirectedTree(child, cancellationToken, false); }

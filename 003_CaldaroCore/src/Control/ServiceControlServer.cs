@@ -86,7 +86,7 @@ namespace Caldaro.Core.Control
                 {
                     // The caller is checked before any request bytes are read, so a caller without
                     // operator access never reaches the parser or the dispatcher.
-                    ServiceCallerIdentity.Require(pipe, CaldaroStateDirectoryBootstrapper.Access.Operator);
+                    ServiceCallerIdentity.Require(pipe, MachineDataSecurity.Access.Operator);
 
                     ServiceControlRequest request;
                     using (var readBudget = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))

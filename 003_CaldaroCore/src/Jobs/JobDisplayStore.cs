@@ -106,7 +106,7 @@ namespace Caldaro.Core.Jobs
 
         internal JobDisplayStore(string localDataDirectory)
         {
-            DirectoryPath = Path.Combine(localDataDirectory, "display-cache");
+            DirectoryPath = Path.Combine(localDataDirectory, MachineDataSecurity.OptionalDisplayDirectoryName);
         }
 
         internal JobDisplayView Read(JobRecord job)
@@ -413,7 +413,7 @@ namespace Caldaro.Core.Jobs
                 || exception is FormatException || exception is OverflowException
                 || exception is IOException
                 || exception is UnauthorizedAccessException
-                || exception is System.Runtime.Serialization.SerializationException
+                || exception is SerializationException
                 || exception is System.Xml.XmlException
                 || exception is System.Security.SecurityException
                 || exception is ArgumentException;

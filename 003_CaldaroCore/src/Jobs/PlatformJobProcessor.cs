@@ -112,7 +112,7 @@ namespace Caldaro.Core.Jobs
                 string archiveError;
                 try
                 {
-                    archiveError = Security.NetworkWorkAccess.Run(
+                    archiveError = NetworkWorkAccess.Run(
                         pendingArchive.Record.SourcePath,
                         () => new InputArchiver().MoveOrRecover(
                             pendingArchive.Record, cancellationToken),

@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Caldaro.Core.Network
 {
@@ -14,15 +16,15 @@ namespace Caldaro.Core.Network
             {
                 return false;
             }
-            System.Net.IPAddress address;
+            IPAddress address;
             // IPv6 hosts come bracketed, so brackets are trimmed before parsing.
-            bool literal = System.Net.IPAddress.TryParse(endpoint.Host.Trim('[', ']'), out address);
+            bool literal = IPAddress.TryParse(endpoint.Host.Trim('[', ']'), out address);
             if (literal && address.IsIPv4MappedToIPv6)
             {
                 address = address.MapToIPv4();
             }
             // Unspecified addresses are refused even over https.
-            if (literal && (address.Equals(System.Net.IPAddress.Any) || address.Equals(System.Net.IPAddress.IPv6Any)))
+            if (literal && (address.Equals(IPAddress.Any) || address.Equals(IPAddress.IPv6Any)))
             {
                 return false;
             }
@@ -44,12 +46,12 @@ namespace Caldaro.Core.Network
             {
                 return false;
             }
-            if (System.Net.IPAddress.IsLoopback(address))
+            if (IPAddress.IsLoopback(address))
             {
                 return true;
             }
             byte[] bytes = address.GetAddressBytes();
-            if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+            if (address.AddressFamily == AddressFamily.InterNetworkV6)
             {
                 // Masking the low bit accepts both fc and fd first bytes.
                 return (bytes[0] & 0xfe) == 0xfc;

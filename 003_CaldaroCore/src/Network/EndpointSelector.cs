@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using Caldaro.Core.Control;
 
@@ -18,11 +19,11 @@ namespace Caldaro.Core.Network {
                 this.owner = owner;
                 generation = owner.observationGeneration;
                 this.states = states;
-                Endpoints = new System.Collections.ObjectModel.ReadOnlyCollection<Uri>(
+                Endpoints = new ReadOnlyCollection<Uri>(
                     states.Select(item => item.Uri).ToArray());
             }
 
-            internal System.Collections.Generic.IReadOnlyList<Uri> Endpoints { get; private set; }
+            internal IReadOnlyList<Uri> Endpoints { get; private set; }
 
             /// <summary>
             /// Unlike the mark methods, this ignores the generation and checks only that the
@@ -132,7 +133,7 @@ namespace Caldaro.Core.Network {
         internal IReadOnlyList<Uri> ConfiguredEndpoints {
             get {
                 lock (gate) {
-                    return new System.Collections.ObjectModel.ReadOnlyCollection<Uri>(
+                    return new ReadOnlyCollection<Uri>(
                         endpoints.Select(item => item.Uri).ToArray());
                 }
             }
@@ -264,9 +265,9 @@ namespace Caldaro.Core.Network {
             // failure state get different jitter.
             List<EndpointState> copies = values.Select((uri, index) => {
                 if (uri == null || !uri.IsAbsoluteUri || !EndpointAddressPolicy.Allows(uri) ||
-                    string.IsNullOrEmpty(uri.UserInfo) == false ||
-                    string.IsNullOrEmpty(uri.Query) == false ||
-                    string.IsNullOrEmpty(uri.Fragment) == false) {
+                    !string.IsNullOrEmpty(uri.UserInfo) ||
+                    !string.IsNullOrEmpty(uri.Query) ||
+                    !string.IsNullOrEmpty(uri.Fragment)) {
                     throw new ArgumentException("Every endpoint must be an absolute credential-free HTTP or HTTPS URL.");
                 }
                 // A trailing slash is added in one normalized form, so "…/api" and "…/api/" become

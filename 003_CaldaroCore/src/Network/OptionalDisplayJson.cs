@@ -32,7 +32,7 @@ namespace Caldaro.Core.Network {
                 LdsWarning.IsValidArray, ref display.InvalidDetails);
             // Feedback must not withhold an otherwise valid terminal projection.
             display.Feedback = Take<ServerFeedbackSnapshot>(root, "feedback",
-                value => value != null && value.IsValid(), ref display.InvalidFeedback, 16 * 1024);
+                value => value != null && value.IsValid(), ref display.InvalidFeedback, ServerFeedbackSnapshot.MaximumBytes);
 
             // Runs only after Take has removed the display fields, so it sees only the transfer
             // fields.
@@ -58,7 +58,7 @@ namespace Caldaro.Core.Network {
             var result = new ServerRequestFeedback();
             bool invalidFeedback = false;
             result.Feedback = Take<ServerFeedbackSnapshot>(root, "feedback",
-                value => value != null && value.IsValid(), ref invalidFeedback, 16 * 1024);
+                value => value != null && value.IsValid(), ref invalidFeedback, ServerFeedbackSnapshot.MaximumBytes);
             result.InvalidFeedback = invalidFeedback;
             // SingleOrDefault cannot meet duplicates here because ReadValue already rejects
             // duplicate members in every object.

@@ -805,7 +805,7 @@ namespace Caldaro.Core.Network
         private static bool IsCredentialException(Exception exception)
         {
             return exception is InvalidOperationException ||
-                exception is System.Security.Cryptography.CryptographicException ||
+                exception is CryptographicException ||
                 exception is IOException ||
                 exception is UnauthorizedAccessException;
         }
@@ -861,8 +861,8 @@ namespace Caldaro.Core.Network
                 record.JobId == Guid.Empty ||
                 record.InstallationId == Guid.Empty ||
                 record.TransportGeneration != 2 ||
-                !string.Equals(record.Operation, "lds", StringComparison.Ordinal) ||
-                !string.Equals(record.CalculationContract, "lds", StringComparison.Ordinal) ||
+                !string.Equals(record.Operation, JobOperations.Lds, StringComparison.Ordinal) ||
+                !string.Equals(record.CalculationContract, JobOperations.Lds, StringComparison.Ordinal) ||
                 record.CalculationVersion != 1 ||
                 !record.HasValidServerAcceptance() ||
                 string.IsNullOrEmpty(record.CanonicalRequest))

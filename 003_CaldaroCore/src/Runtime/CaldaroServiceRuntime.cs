@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 namespace Caldaro.Core.Runtime {
     using System;
     using System.IO;
@@ -126,12 +125,12 @@ namespace Caldaro.Core.Runtime {
         public NetworkAccessManager NetworkAccessManager { get; }
         public CaldaroServiceRuntime(string machineDataDirectory, Version serviceExecutableVersion) : this(machineDataDirectory, ProcessingPolicy.Default, new SystemClock(), new SystemDelay(), ClientEndpointProfile.CreateHttpClient(), null, null, null, null, serviceExecutableVersion, true, new InstallationGate(machineDataDirectory, serviceExecutableVersion), null) { }
         private readonly Version serviceExecutableVersion;
-private readonly object initializationSync = new object();
+        private readonly object initializationSync = new object();
         private readonly SemaphoreSlim transitions = new SemaphoreSlim(1, 1);
         private Task pendingStart = Task.CompletedTask;
-private readonly InstallationGate installationGate;
+        private readonly InstallationGate installationGate;
         private readonly Action<CancellationToken> validateRetainedState;
-private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
         private readonly TaskCompletionSource<object> processingFailure = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
         private readonly SemaphoreSlim activationTransitions = new SemaphoreSlim(1, 1);
         private readonly CancellationTokenSource activationStop = new CancellationTokenSource();
@@ -142,7 +141,7 @@ private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
         private volatile bool draining;
         private bool stopping;
         private CancellationTokenSource transitionCancellation;
-private readonly string machineDataDirectory;
+        private readonly string machineDataDirectory;
         private readonly ConfigurationStore configurationStore;
         private readonly InstallationIdentityStore identityStore;
         private readonly ActivationStore credentialStore;
@@ -155,9 +154,9 @@ private readonly string machineDataDirectory;
         private readonly ActivityLog activityLog;
         private readonly IWorkFolderAccessChecker workFolderAccess;
         private readonly bool testRouting;
-private EndpointSelector endpointSelector;
+        private EndpointSelector endpointSelector;
         private EndpointDirectoryService endpointDirectory;
-private CaldaroCoordinator coordinator;
+        private CaldaroCoordinator coordinator;
         private Task coordinatorObservation;
         private InstallationIdentity installation;
         private AppConfiguration configuration;
@@ -208,7 +207,7 @@ private CaldaroCoordinator coordinator;
         /// treated as absent.
         /// </summary>
         private ServiceCommandDiagnostic CurrentCommandDiagnostic() { var diagnostic = Volatile.Read(ref lastCommandDiagnostic); return diagnostic != null && diagnostic.TimestampUtc >= clock.UtcNow.AddHours(-24) ? diagnostic : null; }
-public Task ProcessingFailure => processingFailure.Task;
+        public Task ProcessingFailure => processingFailure.Task;
         public async Task<ServiceStatusProjection> GetStatusAsync(CancellationToken cancellationToken) {
             // Before initialization the startup status is returned without taking the gate, so
             // status stays available while startup holds the gate or has failed.
@@ -299,7 +298,7 @@ public Task ProcessingFailure => processingFailure.Task;
                     InputFolder = requested.InputFolder,
                     OutputFolder = requested.OutputFolder,
                     Enabled = configuration != null && configuration.Enabled,
-                    Endpoints = configuration == null ? new[] { endpointDirectory == null ? ClientEndpointProfile.InitialOrigin : "https://api.service.example/" } : configuration.Endpoints
+                    Endpoints = configuration == null ? new[] { endpointDirectory == null ? ClientEndpointProfile.InitialOrigin : ClientEndpointProfile.ProductionOrigin } : configuration.Endpoints
                 }.ValidateAndNormalize(false, false);
                 // The stricter check, with the second flag set, runs only when the folder paths
                 // change, compared without regard to case.
@@ -342,7 +341,7 @@ public Task ProcessingFailure => processingFailure.Task;
             } finally { gate.Release(); }
             await ApplyTransitionAsync(snapshot, transitionGeneration, enabled, cancellationToken).ConfigureAwait(false);
         }
-private async Task ApplyTransitionAsync(AppConfiguration requested, long generation, bool verify, CancellationToken token) {
+        private async Task ApplyTransitionAsync(AppConfiguration requested, long generation, bool verify, CancellationToken token) {
             var coordinatorDrained = false;
             // transitions serializes whole transitions. gate is taken only in short sections so
             // status and other commands can run during folder checks and coordinator drain.
@@ -391,7 +390,7 @@ private async Task ApplyTransitionAsync(AppConfiguration requested, long generat
             try { await gate.WaitAsync(token).ConfigureAwait(false); try { if (!disposed) await ReconcileCoordinatorWithinGateAsync(token).ConfigureAwait(false); } finally { gate.Release(); } }
             finally { transitions.Release(); }
         }
-public async Task StopAsync(CancellationToken cancellationToken) {
+        public async Task StopAsync(CancellationToken cancellationToken) {
             if (disposed) return;
             await gate.WaitAsync().ConfigureAwait(false);
             // Stop raises the generation and cancels activation, any transition and the
@@ -417,7 +416,7 @@ public async Task StopAsync(CancellationToken cancellationToken) {
             // returns without starting anything.
             await pendingStart.ConfigureAwait(false);
         }
-public void Dispose() {
+        public void Dispose() {
             // StopAsync runs before disposed is set because StopAsync returns at once when
             // disposed is true.
             if (disposed) return; StopAsync(CancellationToken.None).GetAwaiter().GetResult(); maintenanceCancellation?.Dispose(); disposed = true;
@@ -469,7 +468,7 @@ public void Dispose() {
             endpointDirectory = new EndpointDirectoryService(validator, ClientEndpointProfile.Baseline(validator), new EndpointCache(machineDataDirectory, validator), ClientEndpointProfile.CreateHttpClient(), new Uri("https://www.service.example/client/endpoints.json"), clock, policy.InitialRetryDelay, policy.MaximumRetryDelay);
             endpointDirectory.Initialize(); endpointSelector = endpointDirectory.Selector;
         }
-private void EnsureInitialized() { if (!initialized) throw new InvalidOperationException("The service runtime has not initialized."); }
+        private void EnsureInitialized() { if (!initialized) throw new InvalidOperationException("The service runtime has not initialized."); }
         private void ThrowIfDisposed() { if (disposed) throw new ObjectDisposedException(nameof(CaldaroServiceRuntime)); }
         private static string LimitProjectionText(string value, int maximumLength) => string.IsNullOrEmpty(value) || value.Length <= maximumLength ? value : value.Substring(0, maximumLength);
 
@@ -527,9 +526,9 @@ private void EnsureInitialized() { if (!initialized) throw new InvalidOperationE
         public async Task<ServiceHistoryProjection> GetHistoryAsync(ServiceHistoryQuery query, CancellationToken token) {
             ThrowIfDisposed(); if (query == null || !query.IsValid()) throw new ArgumentException("The history query is invalid."); await gate.WaitAsync(token).ConfigureAwait(false);
             try { EnsureInitialized(); var jobs = await jobStore.GetJobsAsync(null, token).ConfigureAwait(false); var result = recentJobs.Query(jobs, query, clock.UtcNow); result.ActivityUnavailable = maintenanceUnavailable;
-                // Activity is read 20 entries at a time from the given offset. Job names are
-                // filled in only for jobs still in the store.
-                if (query.IncludeActivity) { var page = activityLog.ReadPage(query.ActivityOffset, 20); var names = jobs.ToDictionary(job => job.Record.JobId, job => job.Record.JobName); result.ActivityCount = page.Total; result.ActivityOffset = page.Offset; result.ActivityUnavailable |= page.Unavailable; result.Activity = page.Entries.Select(item => new ServiceActivityProjection { TimestampUtc = item.TimestampUtc, Severity = item.Severity.ToString(), JobId = item.JobId, JobName = item.JobId != null && names.ContainsKey(item.JobId.Value) ? names[item.JobId.Value] : null, Status = LimitProjectionText(item.Status, 64), Message = LimitProjectionText(item.Message, 256) }).ToArray(); }
+                // Activity is read a page at a time from the given offset. Job names are filled in
+                // only for jobs still in the store.
+                if (query.IncludeActivity) { var page = activityLog.ReadPage(query.ActivityOffset, ServiceHistoryQuery.ActivityPageSize); var names = jobs.ToDictionary(job => job.Record.JobId, job => job.Record.JobName); result.ActivityCount = page.Total; result.ActivityOffset = page.Offset; result.ActivityUnavailable |= page.Unavailable; result.Activity = page.Entries.Select(item => new ServiceActivityProjection { TimestampUtc = item.TimestampUtc, Severity = item.Severity.ToString(), JobId = item.JobId, JobName = item.JobId != null && names.ContainsKey(item.JobId.Value) ? names[item.JobId.Value] : null, Status = LimitProjectionText(item.Status, 64), Message = LimitProjectionText(item.Message, 256) }).ToArray(); }
                 return result; } finally { gate.Release(); }
         }
         public async Task ActivateAsync(string activationKey, CancellationToken cancellationToken) { if (!CredentialStore.TryValidateSiteKey(activationKey, out _)) throw new ConfigurationException("The activation key format is invalid."); await ReconcileActivationAsync(activationKey, cancellationToken).ConfigureAwait(false); }

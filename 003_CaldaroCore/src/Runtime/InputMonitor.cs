@@ -26,11 +26,11 @@ namespace Caldaro.Core.Runtime
         {
             // This state is kept across iterations. It reports a blocked count only when the count
             // changes or after a failure, and it reports recovery only once.
-            int previousBlocked = 0; bool wasFailing = false; bool waitingForSignIn = false;
+            int previousBlocked = 0; bool wasFailing = false; bool scanFailed = false;
             while (true)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                waitingForSignIn = false;
+                scanFailed = false;
                 try
                 {
                     await scanner.ScanAsync(cancellationToken).ConfigureAwait(false);
@@ -45,11 +45,11 @@ namespace Caldaro.Core.Runtime
                         RaiseActivity("ScanRecovered", "Input collection is available again.", ActivitySeverity.Information);
                     previousBlocked = blocked; wasFailing = false;
                 }
-                catch (Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException || ex is System.ComponentModel.Win32Exception)
+                catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException || ex is System.ComponentModel.Win32Exception)
                 {
                     // This selects the fixed 30-second back-off below for any caught IO, access or
-                    // Win32 failure. It is not limited to sign-in waits.
-                    waitingForSignIn = true;
+                    // Win32 failure.
+                    scanFailed = true;
                     wasFailing = true;
                     var networkFailure = ex as Security.NetworkAccessException;
                     // The status and message come from the exception only when it is one of the
@@ -61,7 +61,7 @@ namespace Caldaro.Core.Runtime
                 // Priority is failure back-off first, then the short stability gap while
                 // candidates are still settling, then the normal rescan interval. Cancellation
                 // during the delay ends the loop.
-                await Task.Delay(waitingForSignIn ? TimeSpan.FromSeconds(30) : scanner.HasCandidates ? policy.FileStabilityObservationGap : policy.DirectoryRescanInterval, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(scanFailed ? TimeSpan.FromSeconds(30) : scanner.HasCandidates ? policy.FileStabilityObservationGap : policy.DirectoryRescanInterval, cancellationToken).ConfigureAwait(false);
             }
         }
         private void RaiseActivity(string status, string message, ActivitySeverity severity)

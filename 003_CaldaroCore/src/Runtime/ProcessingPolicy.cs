@@ -1,4 +1,6 @@
 using System;
+using Caldaro.Core.Files;
+
 namespace Caldaro.Core.Runtime
 {
     /// <summary>
@@ -7,7 +9,7 @@ namespace Caldaro.Core.Runtime
     /// </summary>
     public sealed class ProcessingPolicy
     {
-        public ProcessingPolicy(TimeSpan directoryRescanInterval, TimeSpan fileStabilityObservationGap, int requiredUnchangedObservations, TimeSpan httpClientTimeout, TimeSpan initialRetryDelay, double retryMultiplier, TimeSpan maximumRetryDelay, long maximumInputFileBytes = 4194304)
+        public ProcessingPolicy(TimeSpan directoryRescanInterval, TimeSpan fileStabilityObservationGap, int requiredUnchangedObservations, TimeSpan httpClientTimeout, TimeSpan initialRetryDelay, double retryMultiplier, TimeSpan maximumRetryDelay, long maximumInputFileBytes = InputParser.MaximumInputBytes)
         {
             if (directoryRescanInterval <= TimeSpan.Zero) throw new ArgumentOutOfRangeException("directoryRescanInterval");
             if (fileStabilityObservationGap <= TimeSpan.Zero) throw new ArgumentOutOfRangeException("fileStabilityObservationGap");
@@ -32,7 +34,7 @@ namespace Caldaro.Core.Runtime
         public double RetryMultiplier { get; private set; }
         public TimeSpan MaximumRetryDelay { get; private set; }
         public long MaximumInputFileBytes { get; private set; }
-        public static ProcessingPolicy Default { get { return new ProcessingPolicy(TimeSpan.FromSeconds(2), TimeSpan.FromMilliseconds(500), 2, TimeSpan.FromMinutes(16), TimeSpan.FromSeconds(1), 2, TimeSpan.FromSeconds(60), 4194304); } }
+        public static ProcessingPolicy Default { get { return new ProcessingPolicy(TimeSpan.FromSeconds(2), TimeSpan.FromMilliseconds(500), 2, TimeSpan.FromMinutes(16), TimeSpan.FromSeconds(1), 2, TimeSpan.FromSeconds(60), InputParser.MaximumInputBytes); } }
         /// <summary>
         /// Exponential backoff from a 1-based retry count, capped at the maximum. With the defaults
         /// (1s, x2, 60s cap), retries 1..7 give 1, 2, 4, 8, 16, 32 and 60s.

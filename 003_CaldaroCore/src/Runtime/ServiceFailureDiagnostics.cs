@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -33,7 +34,7 @@ namespace Caldaro.Core.Runtime
         {
             foreach (var item in Causes(failure))
             {
-                var win32 = item as System.ComponentModel.Win32Exception;
+                var win32 = item as Win32Exception;
                 if (win32 != null && win32.NativeErrorCode > 0) return win32.NativeErrorCode;
                 // Example: HRESULT 0x80070005 gives 5. A zero low word is skipped so that it is
                 // not reported as an error.
@@ -46,9 +47,9 @@ namespace Caldaro.Core.Runtime
         /// Breadth-first walk of inner and aggregate exceptions, capped at 16 yielded items. Cyclic
         /// or very wide chains therefore cannot run without end.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<Exception> Causes(Exception failure)
+        private static IEnumerable<Exception> Causes(Exception failure)
         {
-            var pending = new System.Collections.Generic.Queue<Exception>();
+            var pending = new Queue<Exception>();
             if (failure != null) pending.Enqueue(failure);
             int count = 0;
             while (pending.Count > 0 && count++ < 16)
@@ -181,13 +182,13 @@ namespace Caldaro.Core.Runtime
             try
             {
                 var builder = new StringBuilder(summary);
-                var pending = new System.Collections.Generic.Queue<Exception>();
+                var pending = new Queue<Exception>();
                 pending.Enqueue(failure);
                 int count = 0;
                 while (pending.Count > 0 && count++ < 6)
                 {
                     var current = pending.Dequeue();
-                    builder.Append("\nFailure: ").Append(current.GetType().FullName).Append("; HRESULT: 0x").Append(current.HResult.ToString("X8", System.Globalization.CultureInfo.InvariantCulture));
+                    builder.Append("\nFailure: ").Append(current.GetType().FullName).Append("; HRESULT: 0x").Append(current.HResult.ToString("X8", CultureInfo.InvariantCulture));
                     StackFrame[] frames = new StackTrace(current, false).GetFrames();
                     if (frames != null)
                     {

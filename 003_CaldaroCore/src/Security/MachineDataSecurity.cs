@@ -16,6 +16,13 @@ namespace Caldaro.Core.Security
         public const string ServiceName = "CaldaroService";
         public const string OptionalDisplayDirectoryName = "display-cache";
 
+        /// <summary>Who owns the machine state, and so who may command the service through its pipe.</summary>
+        internal enum Access
+        {
+            /// <summary>An administrator, as the control pipe's access rules allow.</summary>
+            Operator
+        }
+
         private static SecurityIdentifier serviceSidForTesting;
 
         /// <summary>

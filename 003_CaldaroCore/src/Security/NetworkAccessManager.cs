@@ -79,7 +79,7 @@ namespace Caldaro.Core.Security
                 var next = profiles.Where(p => p.ProfileId != candidate.ProfileId).Concat(new[] { candidate }).ToArray();
                 // The limit of sixteen is checked on the merged list, so replacing a profile when
                 // sixteen already exist still succeeds.
-                if (next.Length > 16) throw new NetworkAccessException("network_profile_invalid");
+                if (next.Length > NetworkProfileStore.MaximumProfiles) throw new NetworkAccessException("network_profile_invalid");
                 // The file is written before memory is updated. A failed write leaves both the old
                 // profiles and the old cached tokens in place.
                 try { store.Write(next); }

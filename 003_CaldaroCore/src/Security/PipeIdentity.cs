@@ -8,16 +8,6 @@ using Microsoft.Win32.SafeHandles;
 
 namespace Caldaro.Core.Security
 {
-    /// <summary>Who owns the machine state, and so who may command the service through its pipe.</summary>
-    internal static class CaldaroStateDirectoryBootstrapper
-    {
-        internal enum Access
-        {
-            /// <summary>An administrator, as the control pipe's access rules allow.</summary>
-            Operator
-        }
-    }
-
     /// <summary>
     /// The control server's check of the connected caller, made before any request byte is read.
     /// Windows lets a pipe server impersonate its client only after reading from it, so the check
@@ -38,7 +28,7 @@ namespace Caldaro.Core.Security
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool OpenProcessToken(SafeWaitHandle process, uint access, out SafeAccessTokenHandle token);
 
-        internal static void Require(NamedPipeServerStream pipe, CaldaroStateDirectoryBootstrapper.Access access)
+        internal static void Require(NamedPipeServerStream pipe, MachineDataSecurity.Access access)
         {
             if (pipe == null) throw new ArgumentNullException("pipe");
             bool allowed;
